@@ -1,0 +1,5 @@
+namespace DaltaLor.Desktop {
+    static class ServerCommunicationParams {
+        public static string UserSuppliedClientCertificateSerial;
+    }
+}

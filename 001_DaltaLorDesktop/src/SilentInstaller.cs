@@ -1,0 +1,57 @@
+using FendeLia.General;
+using FendeLia.General.Localization;
+using FendeLia.General.Logging;
+using System.Threading.Tasks;
+using ZenmeRa.Models;
+using ZenmeRa.UI;
+using ZenmeRa.Utils;
+
+// ReSharper disable once CheckNamespace
+namespace DaltaLor.Desktop
+{
+  public static class SilentInstaller
+  {
+    /// <summary>
+    /// Runs the install without UI prompts; username and password are required, and a missing one
+    /// ends with INVALID_ARGUMENTS.
+    /// </summary>
+    public static InstallerExitcode Do(Startoptions startOptions, ILogicInterface logic)
+    {
+      if (!startOptions.IsSilent || startOptions.Password == null || startOptions.Username == null)
+      {
+        Logger.E("Silent installation mode needs username and password set");
+        return InstallerExitcode.INVALID_ARGUMENTS;
+      }
+
+      Logger.I("Starting silent installation");
+      // A custom main folder has to be set before Paths.Instance is first read.
+      if (startOptions.CustomMainFolder != null)
+        Paths.SetupInstance(startOptions.CustomMainFolder);
+      Logger.D("Using base path " + Paths.Instance.BasePath);
+      // Blocks on the async install through Task.Run, so the workflow does not need to resume on
+      // this thread.
+      var result = Task.Run(() => InstallerWorkflow.Install(new InstallationCallbacks
+      {
+        BrandAction = _ => { },
+        StatusCallback = status => Logger.I($"Status: {status}"),
+        VersionAction = version => Logger.D("Installing version " + version),
+        ApidAction = apidActionParam => {
+          // The apid choice is answered with null instead of prompting the user.
+          apidActionParam.Item1(null);
+        },
+        DownloadProgressAction = (a)
+          => Logger.D($"Downloadstatus {a*100}%")
+      }, startOptions.Username, startOptions.Password, Translation.GetLanguage(), startOptions.CustomMainFolder)).Result;
+      Logger.I($"Exit. Result: {result}", "SilentInstallation");
+      if (result != InstallerExitcode.SUCCESS)
+        Eto.Forms.MessageBox.Show(logic.GetMsgForExitcode(result));
+      // The client is started only after a successful install, and only when starting the GUI is
+      // not disabled.
+      if (result == InstallerExitcode.SUCCESS && !startOptions.IsDisabledGuiStart)
+        logic.StartTalroliaAndQuit(
+          () => { Eto.Forms.MessageBox.Show(Translation.GetTranslationForId("LCSTARTNOTPOSSIBLESILENT")); }
+          , false);
+      return result;
+    }
+  }
+}
