@@ -15,11 +15,8 @@ using DaltaLor.Desktop.Utils;
 using ZenmeRa;
 using ZenmeRa.Core;
 using ZenmeRa.Enums;
-using ZenmeRa.Models.Exceptions;
 using ZenmeRa.Models;
 using ZenmeRa.Utils;
-using ZenmeRa.Exceptions;
-using ZenmeRa.Exceptions.Enums;
 using FendeLia.General.ModuleStarter;
 using ZenmeRa.HELPERS;
 using FendeLia.Windows.Helpers;
@@ -90,7 +87,7 @@ namespace DaltaLor.Desktop
                  */
                 if (!OsHelper.OnWindows())
                 {
-                    return InstallerExitcode.NO_SELF_EXECUTABLE;
+                    return InstallerExitcode.UninstallDirectoryConflict;
                 }
 
                 string? movedExePath = null;
@@ -121,9 +118,9 @@ namespace DaltaLor.Desktop
                     Process.Start(movedExePath,
                         string.Join(" ", Program.Startoptions.plainArgs.Concat(["movedexe", ParamFile
                         .WriteAndGetArgument(new Dictionary<string, string> { { "basepath", Paths.Instance.BasePath } }).Trim()])));
-                    return InstallerExitcode.MV_EXE;
+                    return InstallerExitcode.UninstallContinuedInNewProcess;
                 }
-                return InstallerExitcode.NO_SELF_EXECUTABLE;
+                return InstallerExitcode.UninstallDirectoryConflict;
             }
 
             if (callingAssemblyOnSfx && !Program.Startoptions.IsMovedExe)
@@ -136,13 +133,13 @@ namespace DaltaLor.Desktop
                     Process.Start(movedExePath,
                         string.Join(" ", Program.Startoptions.plainArgs.Concat(["movedexe", ParamFile
                         .WriteAndGetArgument(new Dictionary<string, string> { { "basepath", Paths.Instance.BasePath } }).Trim()])));
-                    return InstallerExitcode.MV_EXE;
+                    return InstallerExitcode.UninstallContinuedInNewProcess;
                 }
-                return InstallerExitcode.NO_SELF_EXECUTABLE;
+                return InstallerExitcode.UninstallDirectoryConflict;
             }
 
             Logger.D("Executable directory ok - " + Assembly.GetExecutingAssembly().Location + " is not inside " + Paths.Instance.MainFolder(false));
-            statusCallback(InstallerStatus.KILLING_PROCESSES);
+            statusCallback(InstallerStatus.CheckingConflictProcesses);
 
             if (!(await CheckConflictProcesses()))
             {
@@ -152,25 +149,25 @@ namespace DaltaLor.Desktop
                 if (!(await CheckConflictProcesses()))
                 {
                     Logger.E("Running processes prevent uninstallation, killing them did not work. Cannot continue uninstallation");
-                    return InstallerExitcode.PROCESSES_RUNNING;
+                    return InstallerExitcode.ConflictingProcessesRunning;
                 }
             }
 
-            statusCallback(InstallerStatus.BACKING_UP_PREVIOUS_VERSION);
+            statusCallback(InstallerStatus.BackingupInstallation);
 
             if (!(await BackupOldInstallation(false)))
             {
                 Logger.E("Could not backup Talrolia installation, cannot continue uninstallation");
-                return InstallerExitcode.BACKUP_ERROR;
+                return InstallerExitcode.BackupFailed;
             }
 
-            statusCallback(InstallerStatus.DELETING_PREVIOUS_VERSION);
+            statusCallback(InstallerStatus.RemovingFiles);
             if (!(await DeleteTalroliaFiles()))
             {
                 Logger.E("Removing files failed, will roll back");
-                statusCallback(InstallerStatus.ROLLING_BACK_INSTALLATION);
+                statusCallback(InstallerStatus.RollingBack);
                 await RestoreOldInstallation();
-                return InstallerExitcode.DELETE_FAILED;
+                return InstallerExitcode.RemovingFilesFailed;
             }
 
             bool res = await DisableAutostart(Paths.Instance.IsInstalledAtCustomPath);
@@ -194,7 +191,7 @@ namespace DaltaLor.Desktop
             {
                 Logger.W("Removing links did not work");
             }
-            return InstallerExitcode.UNINSTALL_OK;
+            return InstallerExitcode.UninstallSuccess;
         }
 
         public static async Task<InstallerExitcode> Update(UpdateCallbacks callbacks, string version, string? offlineUmsUrl = null, bool localMode = false)
@@ -206,26 +203,26 @@ namespace DaltaLor.Desktop
             if (localMode)
             {
                 Logger.E("Localmode is not supported yet!");
-                return InstallerExitcode.DOWNLOAD_INSTALLER_FAILED;
+                return InstallerExitcode.DownloadFailed;
             }
 
             if (version == null)
             {
                 Logger.E("Update must be started with a version. Cannot continue update.");
-                return InstallerExitcode.MISSING_VERSION;
+                return InstallerExitcode.InvalidArguments;
             }
 
-            statusCallback(InstallerStatus.CHECKING_DIRECTORIES);
+            statusCallback(InstallerStatus.CheckingDirectoryStatus);
 
             if (!await CheckDirectoryStatus(GetInstallFolder()))
             {
                 Logger.E("Installation directory not available or already installed");
-                return InstallerExitcode.INSTALL_FOLDER_NOT_AVAILABLE;
+                return InstallerExitcode.DirectoryStatusCheckFailed;
             }
 
             if (!offlineMode)
             {
-                statusCallback(InstallerStatus.CHECKING_CONNECTIONS);
+                statusCallback(InstallerStatus.CheckingOpenConnections);
 
                 if (!(await CheckConnections()))
                 {
@@ -242,13 +239,13 @@ namespace DaltaLor.Desktop
                     else
                     {
                         Logger.E("Some connections blocked, cannot continue update");
-                        return InstallerExitcode.CONNECTION_CHECK_FAILED;
+                        return InstallerExitcode.ConnectionCheckFailed;
                     }
                 }
             }
 
 
-            statusCallback(InstallerStatus.KILLING_PROCESSES);
+            statusCallback(InstallerStatus.CheckingConflictProcesses);
 
             if (!(await CheckConflictProcesses(2)))
             {
@@ -258,7 +255,7 @@ namespace DaltaLor.Desktop
                 if (!(await CheckConflictProcesses()))
                 {
                     Logger.E("Running processes prevent installation, killing them did not work. Cannot continue update");
-                    return InstallerExitcode.PROCESSES_RUNNING;
+                    return InstallerExitcode.ConflictingProcessesRunning;
                 }
             }
 
@@ -290,65 +287,65 @@ namespace DaltaLor.Desktop
             string? installerPath;
             if (!localMode)
             {
-                statusCallback(InstallerStatus.DOWNLOADING_INSTALLER);
+                statusCallback(InstallerStatus.DownloadingTalrolia);
 
                 installerPath = await DownloadInstaller(version, progressCallback, offlineUmsUrl);
 
                 if (installerPath == null)
                 {
                     Logger.E("Could not download talrolia installer from ums server, cannot continue update");
-                    return InstallerExitcode.DOWNLOAD_INSTALLER_FAILED;
+                    return InstallerExitcode.DownloadFailed;
                 }
             }
             else
             {
-                statusCallback(InstallerStatus.DOWNLOADING_INSTALLER);
+                statusCallback(InstallerStatus.DownloadingTalrolia);
 
                 string fileName = "update.zip";
                 installerPath = Path.Combine(Paths.Instance.UpdateFolder(), fileName);
 
                 if (!File.Exists(installerPath))
                 {
-                    return InstallerExitcode.DOWNLOAD_INSTALLER_FAILED;
+                    return InstallerExitcode.DownloadFailed;
                 }
             }
 
-            statusCallback(InstallerStatus.BACKING_UP_PREVIOUS_VERSION);
+            statusCallback(InstallerStatus.BackingupInstallation);
 
             if (!(await BackupOldInstallation(false)))
             {
                 Logger.E("Could not backup old talrolia installations, cannot continue update");
-                return InstallerExitcode.BACKUP_ERROR;
+                return InstallerExitcode.BackupFailed;
             }
 
-            statusCallback(InstallerStatus.UNZIPPING_INSTALLER);
+            statusCallback(InstallerStatus.Unzipping);
 
             if (!(await UnzipInstallation(installerPath)))
             {
                 Logger.E("Could not extract the talrolia package, cannot continue update");
-                statusCallback(InstallerStatus.ROLLING_BACK_INSTALLATION);
+                statusCallback(InstallerStatus.RollingBack);
                 await RestoreOldInstallation();
-                return InstallerExitcode.UNZIP_FAILED;
+                return InstallerExitcode.UnzipFailed;
             }
 
-            statusCallback(InstallerStatus.SETTING_PERMISSIONS);
+            statusCallback(InstallerStatus.SettingRights);
 
             if (!(await SetRights()))
             {
                 Logger.E("Could not set rights for the talrolia files, cannot continue update");
-                statusCallback(InstallerStatus.ROLLING_BACK_INSTALLATION);
+                statusCallback(InstallerStatus.RollingBack);
                 await RestoreOldInstallation();
-                return InstallerExitcode.SET_RIGHTS_FAILED;
+                return InstallerExitcode.SettingRightsFailed;
             }
 
-            statusCallback(InstallerStatus.SETTING_PERMISSIONS);
+            statusCallback(InstallerStatus.SettingRights);
 
             if (!(await SetPostRegistrationRights()))
             {
                 Logger.W("Update complete but could not set post registration rights");
             }
 
-            statusCallback(InstallerStatus.MAKING_LINKS_AND_ENTRY);
+            statusCallback(InstallerStatus.WritingOsProgramEntryAndLinks);
 
             if (!(await WriteLinksAndProgramentry(version, isCustomPathsInstallation)))
             {
@@ -356,7 +353,7 @@ namespace DaltaLor.Desktop
                 Logger.W("Update complete but could not make shortcuts or register installation in OS");
             }
 
-            statusCallback(InstallerStatus.VERIFYING_SERVERS);
+            statusCallback(InstallerStatus.LoadingNewSettings);
 
             // load setting from the server
             if (!await ReloadSettings(refreshedVersionParameters, lcConf?.WsUrl))
@@ -364,14 +361,14 @@ namespace DaltaLor.Desktop
                 Logger.W("Update complete but could not load settings into config file");
             }
 
-            statusCallback(InstallerStatus.DELETING_BACKUP);
+            statusCallback(InstallerStatus.DeletingBackupInstallation);
 
             if (!(await DeleteInstallationBackup()))
             {
                 Logger.W("Update complete but could not delete installation backup");
             }
 
-            statusCallback(InstallerStatus.DELETING_TEMP_FILES);
+            statusCallback(InstallerStatus.DeletingInstallerFiles);
 
             // remove backup/update folder files
             bool tempFilesDeleted = await DeleteInstallerFiles();
@@ -381,8 +378,8 @@ namespace DaltaLor.Desktop
             }
 
             Logger.I(tempFilesDeleted ? "Update complete" : "Update complete but could not delete installation backup");
-            statusCallback(InstallerStatus.DONE);
-            return InstallerExitcode.UPDATE_OK;
+            statusCallback(InstallerStatus.Complete);
+            return InstallerExitcode.UpdateSuccess;
         }
 
         public static async Task<InstallerExitcode> Install
@@ -404,34 +401,34 @@ namespace DaltaLor.Desktop
 
             bool offlineMode = offlineModeServerUrl != null;
 
-            statusCallback(InstallerStatus.CHECKING_SYSTEM);
+            statusCallback(InstallerStatus.CheckingSystem);
             if (!await CheckSystem())
             {
                 Logger.E("Required components not available in system");
-                return InstallerExitcode.MISSING_SYSTEM_COMPONENT;
+                return InstallerExitcode.SystemCheckFailed;
             }
 
-            statusCallback(InstallerStatus.CHECKING_DIRECTORIES);
+            statusCallback(InstallerStatus.CheckingDirectoryStatus);
             if (!await CheckDirectoryStatus(GetInstallFolder()))
             {
                 Logger.E("Installation directory not available or already installed");
-                return InstallerExitcode.INSTALL_FOLDER_NOT_AVAILABLE;
+                return InstallerExitcode.DirectoryStatusCheckFailed;
             }
 
             if (!offlineMode)
             {
-                statusCallback(InstallerStatus.CHECKING_CONNECTIONS);
+                statusCallback(InstallerStatus.CheckingOpenConnections);
 
                 if (!(await CheckConnections()))
                 {
                     Logger.E("Some connections blocked, cannot continue installation");
-                    return InstallerExitcode.MAINSERVER_CONNECTION_FAILED;
+                    return InstallerExitcode.ConnectionCheckGlobalUrlFailed;
                 }
             }
 
             // Installation assumes that no processes are running, because all files are overwritten.
             // Can be turned off of course, which will lead to overwrite errors of course.
-            statusCallback(InstallerStatus.KILLING_PROCESSES);
+            statusCallback(InstallerStatus.CheckingConflictProcesses);
 
             if (!(await CheckConflictProcesses()))
             {
@@ -441,11 +438,11 @@ namespace DaltaLor.Desktop
                 if (!(await CheckConflictProcesses()))
                 {
                     Logger.E("Running processes prevent installation, killing them did not work. Cannot continue update");
-                    return InstallerExitcode.PROCESSES_RUNNING;
+                    return InstallerExitcode.ConflictingProcessesRunning;
                 }
             }
 
-            statusCallback(InstallerStatus.READ_SERVER_CONFIG);
+            statusCallback(InstallerStatus.GettingCustomerserverUrl);
 
             string customerserverUrl;
             if (!offlineMode)
@@ -454,7 +451,7 @@ namespace DaltaLor.Desktop
                 if (tmpCustomerserverUrl == null)
                 {
                     Logger.E("Could not get customerserver url, cannot continue installation");
-                    return InstallerExitcode.BAD_RESPONSE;
+                    return InstallerExitcode.ServerUrlRequestFailed;
                 }
                 customerserverUrl = tmpCustomerserverUrl;
             }
@@ -463,15 +460,15 @@ namespace DaltaLor.Desktop
                 customerserverUrl = offlineModeServerUrl!;
             }
 
-            statusCallback(InstallerStatus.CHECKING_CONNECTIONS);
+            statusCallback(InstallerStatus.CheckingOpenConnections);
 
             if (!(await CheckConnection(customerserverUrl)))
             {
                 Logger.E("Customerserver connection (" + customerserverUrl + ") blocked, cannot continue installation");
-                return InstallerExitcode.CONNECTION_CHECK_FAILED;
+                return InstallerExitcode.ConnectionCheckFailed;
             }
 
-            statusCallback(InstallerStatus.VERIFYING_ID_AND_PW);
+            statusCallback(InstallerStatus.GettingVersionForUser);
 
             TalroliaVersionRequestResult requestResult = await GetTalroliaVersion(customerserverUrl, kennung, password);
             UserSpecificTalroliaSetupParams? version = requestResult.Param;
@@ -483,26 +480,26 @@ namespace DaltaLor.Desktop
                 {
                     switch (requestResult.Error)
                     {
-                        case TalroliaVersionRequestError.WrongCredentials: return InstallerExitcode.UNVALID_CREDENTIALS;
-                        case TalroliaVersionRequestError.InvalidResponseError: return InstallerExitcode.INVALID_RESPONSE;
-                        case TalroliaVersionRequestError.ClientCertRequired: return InstallerExitcode.CERT_REQUIRED;
-                        case TalroliaVersionRequestError.AdminInstallationFeatureMissing: return InstallerExitcode.ADMIN_INSTALLATION_FEATURE_MISSING;
-                        default: return InstallerExitcode.VERSION_REQUEST_FAILED;
+                        case TalroliaVersionRequestError.WrongCredentials: return InstallerExitcode.WrongCredentials;
+                        case TalroliaVersionRequestError.InvalidResponseError: return InstallerExitcode.UserparamRequestFailedWithInvalidResponse;
+                        case TalroliaVersionRequestError.ClientCertRequired: return InstallerExitcode.ClientCertRequired;
+                        case TalroliaVersionRequestError.AdminInstallationFeatureMissing: return InstallerExitcode.AdminInstallationFeatureMissing;
+                        default: return InstallerExitcode.UserparamRequestFailed;
                     }
                 }
-                return InstallerExitcode.VERSION_REQUEST_FAILED;
+                return InstallerExitcode.UserparamRequestFailed;
             }
             else
             {
                 if (version.MinInstallerVersion > INSTALLER_VERSION_NUMBER)
                 {
                     Logger.E($"This installer is too old for the server. {version.MinInstallerVersion}<{INSTALLER_VERSION_NUMBER}", "Versioncheck");
-                    return InstallerExitcode.VERSION_TOO_OLD;
+                    return InstallerExitcode.InstallerVersionTooLow;
                 }
 
                 if (customMainFolder is not null && !VersionSpecifics.IsCustomBasePathSupported(version.Version))
                 {
-                    return InstallerExitcode.CUSTOM_PATHS_NOT_ALLOWED;
+                    return InstallerExitcode.ServerLcVersionTooLow;
                 }
 
                 // Don't even try mono install when on macOS without mono installation
@@ -516,7 +513,7 @@ namespace DaltaLor.Desktop
                     Paths.Instance.ForceMono = true;
                     if (OsHelper.OnMacOs() && !File.Exists("/Library/Frameworks/Mono.framework/Versions/Current/Commands/mono"))
                     {
-                        return InstallerExitcode.MONO_FRAMEWORK_REQUIRED;
+                        return InstallerExitcode.MonoLauncherMissing;
                     }
                 }
 
@@ -527,7 +524,7 @@ namespace DaltaLor.Desktop
                 }
             }
 
-            statusCallback(InstallerStatus.CHECK_INSTALLATION);
+            statusCallback(InstallerStatus.CheckingDirectoryStatus);
             TaskCompletionSource<bool>? ignoreOverwriteSetTaskCompletionSource = null;
 
             LcInstallationData currentInstallationCheck = CheckWorkingLcInstalled();
@@ -552,7 +549,7 @@ namespace DaltaLor.Desktop
             if (ignoreOverwrite == false)
             {
                 Logger.I("Stopping LC installation, user doesn't want to overwrite existing installation.");
-                return InstallerExitcode.ABORTED_BY_USER;
+                return InstallerExitcode.UserRequestedPreservingExistingInstallation;
             }
 
             TaskCompletionSource<RegisterOptions>? registerOptionsSetTaskCompletionSource = null;
@@ -582,49 +579,49 @@ namespace DaltaLor.Desktop
             // Installation package source can be forced to be from local ums server always, even if downloaded from scode, for example
             // when using on-prem cd installations.
             bool useLocalFileIfExists = true;
-            statusCallback(InstallerStatus.DOWNLOADING_INSTALLER);
+            statusCallback(InstallerStatus.DownloadingTalrolia);
             string? installerPath = await DownloadInstaller(version.Version!, progressCallback, offlineMode || version.ForceLocalUms ? version.UmsUrl : null, version.DownloadUrl, useLocalFileIfExists);
             if (installerPath == null)
             {
                 Logger.E("Could not download talrolia installer from ums server, cannot continue installation");
-                return InstallerExitcode.DOWNLOAD_INSTALLER_FAILED;
+                return InstallerExitcode.DownloadFailed;
             }
 
             umsUrlAction?.Invoke(version.UmsUrl);
 
-            statusCallback(InstallerStatus.BACKING_UP_PREVIOUS_VERSION);
+            statusCallback(InstallerStatus.BackingupInstallation);
 
             if (!(await BackupOldInstallation(true)))
             {
                 Logger.E("Could not backup old talrolia installations, cannot continue installation");
-                return InstallerExitcode.BACKUP_ERROR;
+                return InstallerExitcode.BackupFailed;
             }
 
-            statusCallback(InstallerStatus.UNZIPPING_INSTALLER);
+            statusCallback(InstallerStatus.Unzipping);
 
             if (!(await UnzipInstallation(installerPath)))
             {
                 Logger.E("Could not extract the talrolia package, cannot continue installation");
-                statusCallback(InstallerStatus.ROLLING_BACK_INSTALLATION);
+                statusCallback(InstallerStatus.RollingBack);
                 await RestoreOldInstallation();
-                return InstallerExitcode.UNZIP_FAILED;
+                return InstallerExitcode.UnzipFailed;
             }
 
-            statusCallback(InstallerStatus.SETTING_PERMISSIONS);
+            statusCallback(InstallerStatus.SettingRights);
 
             if (!(await SetRights()))
             {
                 Logger.E("Could not set rights for the talrolia files, cannot continue update");
-                statusCallback(InstallerStatus.SETTING_PERMISSIONS);
+                statusCallback(InstallerStatus.SettingRights);
                 await RestoreOldInstallation();
-                return InstallerExitcode.SET_RIGHTS_FAILED;
+                return InstallerExitcode.SettingRightsFailed;
             }
 
-            statusCallback(InstallerStatus.VERIFYING_SERVERS);
+            statusCallback(InstallerStatus.LoadingNewSettings);
 
             customerserverUrl = await GetValidCustomerserver(customerserverUrl, version.ServerUrl, version.WsserverUrl);
 
-            statusCallback(InstallerStatus.CHECK_INSTALLATION);
+            statusCallback(InstallerStatus.WaitingForUserInput);
 
             RegisterOptions? registerOptions = null;
 
@@ -639,7 +636,7 @@ namespace DaltaLor.Desktop
                 reregisterApid = await RetrievePromptResponse(apidSetTaskCompletionSource);
             }
 
-            statusCallback(InstallerStatus.REGISTRATION_RUNNING);
+            statusCallback(InstallerStatus.Registering);
 
             bool? registerSuccess = await RegisterTalrolia
             (kennung, password, reregisterApid, langcode, customerserverUrl, version.WsserverUrl, version.BrandColors, version.UmsUrl, registerOptions);
@@ -647,12 +644,12 @@ namespace DaltaLor.Desktop
             if (registerSuccess != true)
             {
                 Logger.E("Could not register the talrolia package, cannot continue installation");
-                statusCallback(InstallerStatus.ROLLING_BACK_INSTALLATION);
+                statusCallback(InstallerStatus.RollingBack);
                 await RestoreOldInstallation();
-                return registerSuccess == null ? InstallerExitcode.C2L_NOT_AVAILABLE : InstallerExitcode.REGISTRATION_FAILED;
+                return registerSuccess == null ? InstallerExitcode.RegisterTimedOut : InstallerExitcode.RegisterFailed;
             }
 
-            statusCallback(InstallerStatus.SETTING_PERMISSIONS);
+            statusCallback(InstallerStatus.SettingRights);
 
             if (!(await SetPostRegistrationRights()))
             {
@@ -660,7 +657,7 @@ namespace DaltaLor.Desktop
                 Logger.W("Installation complete but could not set post registration rights");
             }
 
-            statusCallback(InstallerStatus.MAKING_LINKS_AND_ENTRY);
+            statusCallback(InstallerStatus.WritingOsProgramEntryAndLinks);
 
             if (!(await WriteLinksAndProgramentry(version.Version!, Paths.Instance.IsInstalledAtCustomPath)))
             {
@@ -672,21 +669,21 @@ namespace DaltaLor.Desktop
             if(splitVersion.Length == 3 && splitVersion[0] == "6" && splitVersion[1] == "12" &&
                 int.TryParse(splitVersion[2], out int subversion) && subversion >= 40)
             {
-                statusCallback(InstallerStatus.MAKING_AUTOSTART);
+                statusCallback(InstallerStatus.WritingOsAutostartEntry);
                 if (!(await EnableAutostart(Paths.Instance.IsInstalledAtCustomPath)))
                 {
                     Logger.W("Installation complete but could not make autostart entry");
                 }
             }
 
-            statusCallback(InstallerStatus.DELETING_BACKUP);
+            statusCallback(InstallerStatus.DeletingBackupInstallation);
 
             if (!(await DeleteInstallationBackup()))
             {
                 Logger.W("Update complete but could not delete installation backup");
             }
 
-            statusCallback(InstallerStatus.DELETING_TEMP_FILES);
+            statusCallback(InstallerStatus.DeletingInstallerFiles);
 
             // remove backup/update folder files
             if (!await DeleteInstallerFiles())
@@ -694,7 +691,7 @@ namespace DaltaLor.Desktop
                 Logger.W("Update complete but could not delete temporary installer files");
             }
 
-            statusCallback(InstallerStatus.CLEANUP);
+            statusCallback(InstallerStatus.CleanupTempFiles);
 
             bool cleanupSuccess = await CleanupTempFiles();
 
@@ -705,9 +702,9 @@ namespace DaltaLor.Desktop
 
             Logger.I(cleanupSuccess ? "Installation complete" : "Installation complete but could not delete installation backup");
 
-            statusCallback(InstallerStatus.DONE);
+            statusCallback(InstallerStatus.Complete);
 
-            return InstallerExitcode.OK;
+            return InstallerExitcode.InstallSuccess;
         }
 
         private static LcInstallationData CheckWorkingLcInstalled()
@@ -817,7 +814,7 @@ namespace DaltaLor.Desktop
                     // configs..., which can contain spinlock files: same relative as before
                     foreach (string configdir in Directory.GetDirectories(Paths.Instance.MainFolder(false), "configs*", SearchOption.TopDirectoryOnly))
                     {
-                        await Util.SetFullAcls(configdir, doSpinlocksExist: true);
+                        await Util.SetFullAcls(configdir, dirInherit: true);
                     }
 
                     // All lc user transfer data is stored in writeback files, and they need to be writeable for the users to get any data exchange going
@@ -1396,7 +1393,7 @@ namespace DaltaLor.Desktop
                     Directory.Delete(folder, true);
                 });
 
-                Logger.I("Delete successful: " + folder, caller: nameof(DeleteTalroliaFiles));
+                Logger.I("Delete successful: " + folder, tag: nameof(DeleteTalroliaFiles));
             }
             catch (Exception e)
             {
@@ -1409,7 +1406,7 @@ namespace DaltaLor.Desktop
 
         private static async Task<bool> DisableAutostart(bool machineWide)
         {
-            var autostart = new Autostart(machineWide ? ShellHelpers.Level.ALLUSERS : ShellHelpers.Level.CURRENTUSER);
+            var autostart = new Autostart(machineWide ? ShellHelpers.Level.Machine : ShellHelpers.Level.User);
             try
             {
                 return await Task.Run(autostart.DisableAutostart);
@@ -1423,7 +1420,7 @@ namespace DaltaLor.Desktop
 
         private static async Task<bool> EnableAutostart(bool machineWide)
         {
-            var autostart = new Autostart(machineWide ? ShellHelpers.Level.ALLUSERS : ShellHelpers.Level.CURRENTUSER);
+            var autostart = new Autostart(machineWide ? ShellHelpers.Level.Machine : ShellHelpers.Level.User);
             try
             {
                 return await Task.Run(autostart.EnableAutostart);
@@ -1442,7 +1439,7 @@ namespace DaltaLor.Desktop
 
         private static async Task<bool> WriteLinksAndProgramentry(string version, bool machineWide)
         {
-            var shellHelper = new Startmenu(machineWide ? ShellHelpers.Level.ALLUSERS : ShellHelpers.Level.CURRENTUSER);
+            var shellHelper = new Startmenu(machineWide ? ShellHelpers.Level.Machine : ShellHelpers.Level.User);
 
             try
             {
@@ -1460,14 +1457,14 @@ namespace DaltaLor.Desktop
             // remove unrequired rework links first, which will not be overwriten by add operation
             try
             {
-                new ShellHelpers(ShellHelpers.Level.CURRENTUSER).DeleteDesktopIconsByDescription("Talrolia Shortcut");
+                new ShellHelpers(ShellHelpers.Level.User).DeleteDesktopIconsByDescription("Talrolia Shortcut");
             }
             catch (Exception e)
             {
                 Logger.W($"RemoveLinksAndProgramentry could not delete custom desktop icons {e} {e.InnerException?.Message}");
             }
 
-            var shellHelper = new Startmenu(machineWide ? ShellHelpers.Level.ALLUSERS : ShellHelpers.Level.CURRENTUSER);
+            var shellHelper = new Startmenu(machineWide ? ShellHelpers.Level.Machine : ShellHelpers.Level.User);
 
             try
             {

@@ -1,16 +1,10 @@
 using Eto.Drawing;
-using DaltaLor.Desktop.Online.WebAPI;
 using ZenmeRa.HELPERS;
 using ZenmeRa.Utils;
 using FendeLia.General;
 using FendeLia.General.Collections;
-using FendeLia.General.CommandLineRelated;
 using FendeLia.General.Localization;
 using FendeLia.General.Logging;
-using FendeLia.General.Net;
-using FendeLia.General.Tasks;
-using FendeLia.General.Vars;
-using FendeLia.General.Windows;
 using DaltaLor.Desktop.Utils;
 using Newtonsoft.Json;
 using System;
@@ -25,7 +19,6 @@ using System.Security.Cryptography.X509Certificates;
 using DaltaLor.Logic;
 using ZenmeRa;
 using ZenmeRa.Models;
-using ZenmeRa.UI;
 
 namespace DaltaLor.Desktop
 {
@@ -100,7 +93,7 @@ namespace DaltaLor.Desktop
       Logger.V($"Talrolia installer was started with {args.Length} arguments.");
       // When both "update" and "uninstall" are passed, "uninstall" wins because it is checked
       // last.
-      var startAction = StartAction.StandardInstall;
+      var startAction = StartAction.Install;
       if (args.Contains("update"))
         startAction = StartAction.Update;
       if (args.Contains("uninstall"))

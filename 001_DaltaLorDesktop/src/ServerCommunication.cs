@@ -1,7 +1,6 @@
 using ZenmeRa.HELPERS;
 using ZenmeRa.Models;
 using ZenmeRa.Utils;
-using DaltaLor.Online.WebAPI;
 using FendeLia.General;
 using FendeLia.General.Logging;
 using Newtonsoft.Json;

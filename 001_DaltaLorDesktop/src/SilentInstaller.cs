@@ -3,7 +3,6 @@ using FendeLia.General.Localization;
 using FendeLia.General.Logging;
 using System.Threading.Tasks;
 using ZenmeRa.Models;
-using ZenmeRa.UI;
 using ZenmeRa.Utils;
 
 // ReSharper disable once CheckNamespace
@@ -13,14 +12,14 @@ namespace DaltaLor.Desktop
   {
     /// <summary>
     /// Runs the install without UI prompts; username and password are required, and a missing one
-    /// ends with INVALID_ARGUMENTS.
+    /// ends with InvalidArguments.
     /// </summary>
     public static InstallerExitcode Do(Startoptions startOptions, ILogicInterface logic)
     {
       if (!startOptions.IsSilent || startOptions.Password == null || startOptions.Username == null)
       {
         Logger.E("Silent installation mode needs username and password set");
-        return InstallerExitcode.INVALID_ARGUMENTS;
+        return InstallerExitcode.InvalidArguments;
       }
 
       Logger.I("Starting silent installation");
@@ -39,15 +38,23 @@ namespace DaltaLor.Desktop
           // The apid choice is answered with null instead of prompting the user.
           apidActionParam.Item1(null);
         },
+        RegisterOptionsAction = registerOptionsParam => {
+          // The register options are answered with the defaults instead of prompting the user.
+          registerOptionsParam(new RegisterOptions());
+        },
+        IgnoreOverwriteAction = (installationData, ignoreOverwriteParam) => {
+          // An existing installation is overwritten instead of prompting the user.
+          ignoreOverwriteParam(true);
+        },
         DownloadProgressAction = (a)
           => Logger.D($"Downloadstatus {a*100}%")
-      }, startOptions.Username, startOptions.Password, Translation.GetLanguage(), startOptions.CustomMainFolder)).Result;
+      }, startOptions.Username, startOptions.Password, Translation.GetLanguage(), customMainFolder: startOptions.CustomMainFolder)).Result;
       Logger.I($"Exit. Result: {result}", "SilentInstallation");
-      if (result != InstallerExitcode.SUCCESS)
+      if (result != InstallerExitcode.InstallSuccess)
         Eto.Forms.MessageBox.Show(logic.GetMsgForExitcode(result));
       // The client is started only after a successful install, and only when starting the GUI is
       // not disabled.
-      if (result == InstallerExitcode.SUCCESS && !startOptions.IsDisabledGuiStart)
+      if (result == InstallerExitcode.InstallSuccess && !startOptions.IsDisabledGuiStart)
         logic.StartTalroliaAndQuit(
           () => { Eto.Forms.MessageBox.Show(Translation.GetTranslationForId("LCSTARTNOTPOSSIBLESILENT")); }
           , false);

@@ -10,7 +10,7 @@ namespace DaltaLor
     /// </summary>
     public enum InstallerExitcode
     {
-        Success,
+        InstallSuccess,
         UpdateSuccess,
         UnknownError,
         RegisterFailed,
@@ -87,6 +87,11 @@ namespace DaltaLor
     /// </summary>
     public interface ILogicInterface : INotifyPropertyChanged
     {
+        /// <summary>
+        /// The installation folder chosen through SetInstallationFolder; a change raises
+        /// PropertyChanged with this name.
+        /// </summary>
+        string InstallationFolder { get; }
         Task<InstallerExitcode> Install(string kennung, string password, string customServerUrl, InstallationCallbacks callbacks);
         /// <summary>
         /// Both Update and Uninstall take the merged key=value start settings rather than the raw

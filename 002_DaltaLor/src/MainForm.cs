@@ -136,8 +136,8 @@ namespace DaltaLor
                     Task.Run(async () =>
                     {
                         InstallerExitcode exitCode = await logic.Update(version: version,
-                            offlinemode: offlineMode,
-                            preventLcStart: false, 
+                            offlineMode: offlineMode,
+                            localMode: false,
                             startArgs: startArgs,
                             callbacks: new UpdateCallbacks
                             {

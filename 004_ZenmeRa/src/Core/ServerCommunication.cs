@@ -1,8 +1,5 @@
 using FendeLia.General;
 using FendeLia.General.Logging;
-using FendeLia.General.Web;
-using ZenmeRa.Model;
-using ZenmeRa.Model.Domain;
 using System;
 using System.IO;
 using System.IO.Compression;

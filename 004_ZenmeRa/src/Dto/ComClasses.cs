@@ -1,5 +1,4 @@
 using AutoMapper;
-using LegacyComClasses;
 using FendeLia.General.Logging;
 using ZenmeRa.Enums;
 using ZenmeRa.Models;

@@ -1,10 +1,9 @@
 using System;
 
-using FendeLia.General.Converters.Serializer;
 using FendeLia.General.IPC;
 using FendeLia.General.Logging;
 
-using ZenmeRa.Enums.ComEnums;
+using static ZenmeRa.Enums.ComEnums;
 using ZenmeRa.IPC.GuiLe;
 
 using ProtoBuf;

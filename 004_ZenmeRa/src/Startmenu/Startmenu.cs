@@ -35,7 +35,14 @@ public class Startmenu(ShellHelpers.Level level)
             LinuxStartmenu.CreateStartmenuEntry(Paths.Instance.FullGuiExe(), Paths.Instance.Launcher);
             return true;
         }
-        // Other platforms, including Windows, throw rather than return false.
+        if (OsHelper.OnWindows())
+        {
+            WindowsStartmenu.CreateStartmenuEntry(Paths.Instance.FullGuiExe());
+            WindowsStartmenu.CreateDesktopIcon(Paths.Instance.FullGuiExe());
+            WindowsStartmenu.CreateUninstaller(version);
+            return true;
+        }
+        // Other platforms throw rather than return false.
         throw new NotImplementedException("unknown os");
     }
 
@@ -54,6 +61,13 @@ public class Startmenu(ShellHelpers.Level level)
         if (OsHelper.OnLinux())
         {
             LinuxStartmenu.RemoveStartmenuEntry();
+            return true;
+        }
+        if (OsHelper.OnWindows())
+        {
+            WindowsStartmenu.RemoveStartmenuEntry();
+            WindowsStartmenu.RemoveDesktopIcon();
+            WindowsStartmenu.RemoveUninstaller();
             return true;
         }
         // Removal follows the same platform rule as creation, so an unknown platform throws here

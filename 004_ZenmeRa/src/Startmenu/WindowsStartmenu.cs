@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using FendeLia.WINDOWS.Helpers;
+using FendeLia.Windows.Helpers;
 using System;
 using FendeLia.General.Logging;
 using ZenmeRa.Utils;
@@ -100,7 +100,7 @@ namespace ZenmeRa.Startmenu
 
 		public static void CreateDesktopIcon(string lcPath)
 		{
-			ShellHelpers.CreateDesktopIcon(DESKTOP_ICON_SHORTCUT_NAME,	                // Shortcut name
+			new ShellHelpers(ShellHelpers.Level.User).CreateDesktopIcon(DESKTOP_ICON_SHORTCUT_NAME,	                // Shortcut name
 				lcPath,							                                        // Target path
 				"Talrolia client by PRITEZO",                                         // Description
                 null,													                // Workdir
@@ -109,7 +109,7 @@ namespace ZenmeRa.Startmenu
 
         public static void RemoveDesktopIcon()
 		{
-			ShellHelpers.DeleteDesktopIcon(DESKTOP_ICON_SHORTCUT_NAME);
+			new ShellHelpers(ShellHelpers.Level.User).DeleteDesktopIcon(DESKTOP_ICON_SHORTCUT_NAME);
 		}
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace ZenmeRa.Startmenu
         {
             try
             {
-                ShellHelpers.DeleteDesktopIcon(@"Labexchange LDT");
+                new ShellHelpers(ShellHelpers.Level.User).DeleteDesktopIcon(@"Labexchange LDT");
             }
             catch (Exception ex)
             {
@@ -129,7 +129,7 @@ namespace ZenmeRa.Startmenu
 
             try
             {
-                ShellHelpers.DeleteDesktopIcon(@"Labexchange PDF");
+                new ShellHelpers(ShellHelpers.Level.User).DeleteDesktopIcon(@"Labexchange PDF");
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace ZenmeRa.Startmenu
 
             try
             {
-                ShellHelpers.DeleteDesktopIcon(@"Labexchange SO");
+                new ShellHelpers(ShellHelpers.Level.User).DeleteDesktopIcon(@"Labexchange SO");
             }
             catch (Exception ex)
             {
@@ -148,7 +148,7 @@ namespace ZenmeRa.Startmenu
 
         public static void CreateStartmenuEntry(string lcPath)
         {
-            ShellHelpers.CreateStartmenuEntry(
+            new ShellHelpers(ShellHelpers.Level.User).CreateStartmenuEntry(
                 STARTMENU_FOLDERPATH,                               // Shortcutpath
                 STARTMENU_SHORTCUT_NAME,                            // Shortcut name
                 lcPath,							                    // Target path
@@ -159,7 +159,7 @@ namespace ZenmeRa.Startmenu
 
         public static void CreateStartmenuUninstallEntry(string installerPath, string args)
         {
-            ShellHelpers.CreateStartmenuEntry(
+            new ShellHelpers(ShellHelpers.Level.User).CreateStartmenuEntry(
                 STARTMENU_FOLDERPATH,                               // Shortcutpath
                 STARTMENU_UNINSTALL_SHORTCUT_NAME,                  // Shortcut name
                 installerPath,							                    // Target path
@@ -172,7 +172,7 @@ namespace ZenmeRa.Startmenu
         {
             // Deletes the whole PRITEZO folder, taking both the client and the uninstall
             // shortcuts with it.
-            ShellHelpers.DeleteStartmenuFolder(STARTMENU_FOLDERPATH);
+            new ShellHelpers(ShellHelpers.Level.User).DeleteStartmenuFolder(STARTMENU_FOLDERPATH);
         }
     }
 }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using FendeLia.General.Helper;
 using FendeLia.General.Logging;
-using FendeLia.General.Threading;
 using SystemLogger = FendeLia.General.Logging.Logger;
 
 namespace FendeLia.General.ModuleStarter;

@@ -43,7 +43,7 @@ namespace FendeLia.MacOS.Certificates
             OnetimeModuleStarter.Start(
                 "security",
                 $"import \"{pfxFilePath?.Replace("\"", "\\\"")}\" -k \"{PathHelper.CompleteMacOsUserPath(USER_LOGIN_KEYCHAIN)}\" -P \"{password?.Replace("\"", "\\\"")}\"",
-                onFinished: (retcode) =>
+                exitAction: (retcode) =>
                 {
                     exitcode = retcode;
                     resetEvent.Set();

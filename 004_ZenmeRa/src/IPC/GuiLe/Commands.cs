@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using FendeLia.General.Converters.Serializer;
 using FendeLia.General.IPC;
 using FendeLia.General.Logging;
 
@@ -37,6 +36,10 @@ public partial class Commands
         StatusChanged,
         DownloadProgessChanged,
         LogEvent,
+    }
+
+    public enum FromGuiCommand
+    {
     }
 
     #region Serializable Structs

@@ -1,0 +1,9 @@
+namespace FendeLia.General.Enums
+{
+    public enum Os
+    {
+        Windows,
+        MacOs,
+        Linux
+    }
+}

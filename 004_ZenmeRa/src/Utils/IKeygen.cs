@@ -1,0 +1,7 @@
+namespace ZenmeRa.Utils;
+
+public interface IKeygen
+{
+    string GetKey(string key);
+    string GetSanitizedMachineId();
+}
