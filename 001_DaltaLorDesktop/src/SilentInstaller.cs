@@ -51,14 +51,29 @@ namespace DaltaLor.Desktop
       }, startOptions.Username, startOptions.Password, Translation.GetLanguage(), customMainFolder: startOptions.CustomMainFolder)).Result;
       Logger.I($"Exit. Result: {result}", "SilentInstallation");
       if (result != InstallerExitcode.InstallSuccess)
-        Eto.Forms.MessageBox.Show(logic.GetMsgForExitcode(result));
+        ShowMessage(logic.GetMsgForExitcode(result));
       // The client is started only after a successful install, and only when starting the GUI is
       // not disabled.
       if (result == InstallerExitcode.InstallSuccess && !startOptions.IsDisabledGuiStart)
         logic.StartTalroliaAndQuit(
-          () => { Eto.Forms.MessageBox.Show(Translation.GetTranslationForId("LCSTARTNOTPOSSIBLESILENT")); }
+          () => { ShowMessage(Translation.GetTranslationForId("LCSTARTNOTPOSSIBLESILENT")); }
           , false);
       return result;
+    }
+
+    /// <summary>
+    /// Silent mode starts no window platform, so a message box can fail to show; the message is
+    /// logged in any case.
+    /// </summary>
+    private static void ShowMessage(string message)
+    {
+      Logger.I(message, "SilentInstallation");
+      try
+      {
+        Eto.Forms.MessageBox.Show(message);
+      }
+      // ReSharper disable once EmptyGeneralCatchClause
+      catch { }
     }
   }
 }
