@@ -68,8 +68,8 @@ namespace FendeLia.General.Ldt
 
         public static bool IsLdt3File(LdtFile ldtFile)
         {
-            // Checks the first segment for a 8132 identifier in its second line or Obj_0032 in its
-            // third; fewer than three lines means version 2. First throws on a file with no lines
+            // Checks the first segment for a 8132 identifier in its second line or Obj_0032 as the
+            // content of its third; fewer than three lines means version 2. First throws on a file with no lines
             // only if no segment was produced, which cannot happen since an empty file still
             // yields one empty segment.
             LdtSegment firstSegment = ldtFile.ComputeLdt3Segments().First();
@@ -77,7 +77,7 @@ namespace FendeLia.General.Ldt
             {
                 return false;
             }
-            return firstSegment.lines[1].Identifier.Equals("8132") || firstSegment.lines[2].Identifier.Equals("Obj_0032");
+            return firstSegment.lines[1].Identifier.Equals("8132") || firstSegment.lines[2].Content.Equals("Obj_0032");
         }
     }
 
