@@ -32,6 +32,8 @@ public class WorkflowTests : IDisposable
     {
         if (Directory.Exists(main))
             Directory.Delete(main, true);
+        File.Delete(LinuxStartmenu.desktopFilePath);
+        File.Delete(LinuxStartmenu.autostartDesktopFilePath);
     }
 
     private Task<InstallerExitcode> Install(string kennung, string password, string serverUrl = null)

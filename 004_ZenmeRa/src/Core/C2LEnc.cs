@@ -75,6 +75,7 @@ public static class C2LEnc
     {
         Config config = Read() ?? new Config();
         change(config);
+        Directory.CreateDirectory(Paths.Instance.EncConfigFolder());
         File.WriteAllText(Paths.Instance.EncJsonConfig(), JsonConvert.SerializeObject(config, Formatting.Indented));
     }
 }
