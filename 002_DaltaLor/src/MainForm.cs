@@ -87,6 +87,9 @@ namespace DaltaLor
         {
             this.folderImageView.Cursor = new Cursor(CursorType.Pointer);
             this.languageImageView.Cursor = new Cursor(CursorType.Pointer);
+            // Gtk hands the MouseUp only to a control that took the MouseDown.
+            this.folderImageView.MouseDown += (sender, e) => e.Handled = true;
+            this.languageImageView.MouseDown += (sender, e) => e.Handled = true;
 
             this.bindState.MultiUserInstallation = startOptions.IsAdminInstallationPreselected;
             this.installationPathHeaderlineLabel.Visible = this.logic.IsAdministrator();

@@ -31,8 +31,9 @@ namespace FendeLia.General.Helper
             string[] nsSearchList = { "Talrolia", "Pritezo", "ZenmeRa", "con2lab", "ldtclient", "gdt_to_oa" };
 
             // Only frames whose declaring type's namespace starts with one of these prefixes
-            // count; this library's own assembly is excluded below.
-            foreach (var sf in stackFrames.Where(sf => nsSearchList.Any(ns => sf.GetMethod().DeclaringType.Namespace.StartsWith(ns))))
+            // count (frames without a type or namespace don't); this library's own assembly is
+            // excluded below.
+            foreach (var sf in stackFrames.Where(sf => nsSearchList.Any(ns => sf.GetMethod()?.DeclaringType?.Namespace?.StartsWith(ns) == true)))
             {
                 var a = sf.GetMethod().DeclaringType.Assembly;
                 if (a != myAssembly && !list.Contains(a))
