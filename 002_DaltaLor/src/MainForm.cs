@@ -22,8 +22,8 @@ namespace DaltaLor
         private Action<RegisterOptions> registerOptionsChosenCallback = null;
         private bool isRegisterOptionsPromptRequested = false;
         /// <summary>
-        /// One-shot gate. RegisterOptionsDone awaits it, and EndRegisterOptionsProcedure completes
-        /// it. This keeps the workplace-reuse prompt from showing until the register options are
+        /// Gate for one prompt. RegisterOptionsDone awaits it, and EndRegisterOptionsProcedure
+        /// completes it. This keeps the workplace-reuse prompt from showing until the register options are
         /// confirmed.
         /// </summary>
         private TaskCompletionSource<bool> registerOptionsCompletionSource = new TaskCompletionSource<bool>();
@@ -761,6 +761,8 @@ namespace DaltaLor
 
         private void StartRegisterOptionsProcedure(Action<RegisterOptions> registerOptionsChosenCallback)
         {
+            // A fresh gate for every prompt, so a retried install can ask again.
+            this.registerOptionsCompletionSource = new TaskCompletionSource<bool>();
             this.isRegisterOptionsPromptRequested = true;
             this.registerOptionsChosenCallback = registerOptionsChosenCallback;
             Application.Instance.Invoke(() =>

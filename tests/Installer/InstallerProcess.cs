@@ -16,6 +16,8 @@ public static class InstallerProcess
         foreach (var arg in args)
             startInfo.ArgumentList.Add(arg);
         startInfo.Environment["HOME"] = home;
+        // The program logs into the temp folder; keep those logs with the test's HOME.
+        startInfo.Environment["TMPDIR"] = home;
         startInfo.Environment["PATH"] = Path.Combine(RepoRoot, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
         // Silent mode and getmachineid need no display.
         startInfo.Environment.Remove("DISPLAY");

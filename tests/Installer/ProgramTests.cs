@@ -14,7 +14,9 @@ public class ProgramTests
         string id = File.ReadAllText("/etc/machine-id").Trim();
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(id)))[..32];
 
-        var (exitCode, output) = InstallerProcess.Run(InstallerProcess.NewHome(), "getmachineid");
+        string home = InstallerProcess.NewHome();
+        var (exitCode, output) = InstallerProcess.Run(home, "getmachineid");
+        Directory.Delete(home, true);
 
         Assert.Equal(0, exitCode);
         Assert.Contains("getmachineid result: L" + hash, output);
