@@ -38,10 +38,19 @@ public class ChildWindowTests
         return result.Trim();
     }
 
+    private static bool HasEarlierWorkplaces(string kennung, string password)
+    {
+        using var client = new HttpClient();
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "kennung", kennung }, { "password", password } });
+        string answer = client.PostAsync("https://customer2.example/talrolia/install.php", form).Result.Content.ReadAsStringAsync().Result;
+        return !answer.Contains("\"disabledApids\":[]");
+    }
+
     [Fact]
     public void WindowInstallWithMulticlientWritesTheConfigStartsTheClientAndCloses()
     {
         string home = InstallerProcess.NewHome();
+        bool reusePrompt = HasEarlierWorkplaces("demo2", "secret2");
         var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "installer.dll"));
         startInfo.Environment["HOME"] = home;
@@ -77,10 +86,13 @@ public class ChildWindowTests
             Assert.True(WaitForLog("Downloading installer", 60), output.ToString());
             Thread.Sleep(500);
             Xdotool("key", "Tab", "space", "Tab", "Return");
-            // Earlier runs registered workplaces for demo2: then the reuse prompt follows; Tab
+            // Where demo2 registered workplaces before, the reuse prompt follows at once; Tab
             // selects the first one, Tab again its Yes button.
-            if (!WaitForLog("Starting c2l", 3))
+            if (reusePrompt)
+            {
+                Thread.Sleep(500);
                 Xdotool("key", "Tab", "Tab", "Return");
+            }
 
             Assert.True(process.WaitForExit(60_000), "the window did not close\n" + output);
             Assert.True(process.ExitCode == 0, output.ToString());

@@ -113,8 +113,12 @@ public class MainFormTests
                 var chooser = (Gtk.FileChooserDialog)dialog;
                 chooser.SetCurrentFolder(folder);
                 // The chooser moves to the folder in the main loop.
-                for (int i = 0; i < 1000 && chooser.CurrentFolder != folder; i++)
+                var moving = System.Diagnostics.Stopwatch.StartNew();
+                while (chooser.CurrentFolder != folder && moving.ElapsedMilliseconds < 10000)
+                {
                     Gtk.Application.RunIteration(false);
+                    Thread.Sleep(5);
+                }
                 dialog.Respond(Gtk.ResponseType.Accept);
             });
 
