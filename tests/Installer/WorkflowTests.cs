@@ -38,7 +38,16 @@ public class WorkflowTests : IDisposable
 
     private Task<InstallerExitcode> Install(string kennung, string password, string serverUrl = null)
     {
-        return logic.Install(kennung, password, serverUrl, new InstallationCallbacks
+        return logic.Install(kennung, password, serverUrl, AnsweringCallbacks());
+    }
+
+    /// <summary>
+    /// Callbacks that answer every prompt the way the silent mode does: go on, new workplace,
+    /// default options.
+    /// </summary>
+    internal static InstallationCallbacks AnsweringCallbacks()
+    {
+        return new InstallationCallbacks
         {
             BrandAction = _ => { },
             StatusCallback = _ => { },
@@ -47,7 +56,7 @@ public class WorkflowTests : IDisposable
             ApidAction = a => a.Item1(null),
             RegisterOptionsAction = r => r(new RegisterOptions()),
             IgnoreOverwriteAction = (_, answer) => answer(true)
-        });
+        };
     }
 
     [Fact]

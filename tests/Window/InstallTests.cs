@@ -34,16 +34,7 @@ public class InstallTests : IDisposable
 
     private void InstallWithoutWindow(string kennung, string password)
     {
-        var exitCode = window.Logic.Install(kennung, password, null, new InstallationCallbacks
-        {
-            BrandAction = _ => { },
-            StatusCallback = _ => { },
-            VersionAction = _ => { },
-            DownloadProgressAction = _ => { },
-            ApidAction = a => a.Item1(null),
-            RegisterOptionsAction = r => r(new RegisterOptions()),
-            IgnoreOverwriteAction = (_, answer) => answer(true)
-        }).GetAwaiter().GetResult();
+        var exitCode = window.Logic.Install(kennung, password, null, Tests.Installer.WorkflowTests.AnsweringCallbacks()).GetAwaiter().GetResult();
         Assert.Equal(InstallerExitcode.InstallSuccess, exitCode);
     }
 

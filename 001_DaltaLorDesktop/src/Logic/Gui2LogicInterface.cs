@@ -67,12 +67,11 @@ namespace DaltaLor.Logic
     public bool StartTalroliaAndQuit(Action errorHandler, bool wasUpdate, string updateId = null)
     {
       string args = wasUpdate && updateId != null ? $"updateid={updateId}" : string.Empty;
-      int? pid = File.Exists(Paths.Instance.FullGuiExe())
-        ? OnetimeModuleStarter.Start(Paths.Instance.FullGuiExe(), args, Paths.Instance.Launcher)
-        : null;
+      string guiExe = Paths.Instance.FullGuiExe();
+      int? pid = File.Exists(guiExe) ? OnetimeModuleStarter.Start(guiExe, args, Paths.Instance.Launcher) : null;
       if (pid == null)
       {
-        Logger.E("Cannot start Talrolia at " + Paths.Instance.FullGuiExe());
+        Logger.E("Cannot start Talrolia at " + guiExe);
         errorHandler();
         return false;
       }

@@ -46,13 +46,13 @@ public static class PathUtils
 
     private static List<Process> GetLcProcesses()
     {
-        string[] componentFiles =
+        string[] componentFiles = new[]
         {
             Paths.Instance.FullGuiExe(),
             Paths.Instance.C2LExe(false),
             Paths.Instance.LabexchangeExe(false),
             Paths.Instance.Gdt2OaExe(false)
-        };
+        }.Select(Path.GetFullPath).ToArray();
         var comparison = OsHelper.OnWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         var found = new List<Process>();
         foreach (Process process in Process.GetProcesses())
@@ -63,7 +63,7 @@ public static class PathUtils
             }
             try
             {
-                if (GetProcessFiles(process).Any(file => componentFiles.Any(c => string.Equals(Path.GetFullPath(c), file, comparison))))
+                if (GetProcessFiles(process).Any(file => componentFiles.Any(c => string.Equals(c, file, comparison))))
                 {
                     found.Add(process);
                 }
