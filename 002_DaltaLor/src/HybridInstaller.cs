@@ -55,7 +55,7 @@ namespace DaltaLor
             Minimizable = false;
             MovableByWindowBackground = true;
 
-            var logTextArea = new TextBox
+            var logTextArea = new TextArea
             {
                 Text = logEntries.Length > 0 ? String.Join("\n", logEntries) : "Keine Logs...\nDaten folgen",
                 ReadOnly = true,

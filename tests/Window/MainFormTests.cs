@@ -136,7 +136,8 @@ public class MainFormTests
     public void VersionLabelShowsTheVersionsThenTheLastLogLines()
     {
         using var window = new FormUnderTest();
-        Logger.I("window test log line");
+        Logger.I("window test log line 1");
+        Logger.I("window test log line 2");
         string message = null, logText = null;
 
         Ui.WithDialogs(() => window.Call("VersionLabel_DoubleClick"), dialog =>
@@ -146,13 +147,15 @@ public class MainFormTests
         }, _ =>
         {
             var logViewer = Application.Instance.Windows.OfType<LogViewerDialog>().Single();
-            logText = logViewer.Children.OfType<TextControl>().Single().Text;
+            logText = logViewer.Children.OfType<TextArea>().Single().Text;
             logViewer.Close();
         });
 
         Assert.Contains($"\"{Program.GetVersionConstant()}\"", message);
         Assert.Contains(window.T("VERSIONWINDOWTEXT2") + " 4.", message);
-        Assert.Contains("window test log line", logText);
+        var lines = logText.Split('\n');
+        Assert.Contains(lines, line => line.Contains("window test log line 1") && !line.Contains("line 2"));
+        Assert.Contains(lines, line => line.Contains("window test log line 2"));
     }
 
     [Fact]
