@@ -52,8 +52,7 @@ public static class PathUtils
             Paths.Instance.C2LExe(false),
             Paths.Instance.LabexchangeExe(false),
             Paths.Instance.Gdt2OaExe(false)
-        }.Select(Path.GetFullPath).ToArray();
-        var comparison = OsHelper.OnWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        };
         var found = new List<Process>();
         foreach (Process process in Process.GetProcesses())
         {
@@ -63,7 +62,7 @@ public static class PathUtils
             }
             try
             {
-                if (GetProcessFiles(process).Any(file => componentFiles.Any(c => string.Equals(c, file, comparison))))
+                if (GetProcessFiles(process).Any(file => componentFiles.Any(c => !c.ArePathsDifferent(file))))
                 {
                     found.Add(process);
                 }
@@ -86,7 +85,7 @@ public static class PathUtils
         {
             if (process.MainModule?.FileName != null)
             {
-                files.Add(Path.GetFullPath(process.MainModule.FileName));
+                files.Add(process.MainModule.FileName);
             }
         }
         catch (Exception)
@@ -96,7 +95,7 @@ public static class PathUtils
         string cmdline = $"/proc/{process.Id}/cmdline";
         if (OsHelper.OnLinux() && File.Exists(cmdline))
         {
-            files.AddRange(File.ReadAllText(cmdline).Split('\0').Where(Path.IsPathRooted).Select(Path.GetFullPath));
+            files.AddRange(File.ReadAllText(cmdline).Split('\0').Where(Path.IsPathRooted));
         }
         return files;
     }
