@@ -73,7 +73,7 @@ namespace DaltaLor.Desktop
 
             bool isInsideMainFolder = await Task.Run(() => PathHelper.InsideDirectory(Assembly.GetExecutingAssembly().Location, Paths.Instance.MainFolder(false), null));
             bool isInsideInstallerFolder = await Task.Run(() => PathHelper.InsideDirectory(Assembly.GetExecutingAssembly().Location, Paths.Instance.InstallerFolder(false, false), null));
-            bool isInsideInstallerFolderRecheck = await Task.Run(() => PathHelper.InsideDirectory(Assembly.GetExecutingAssembly().Location, Paths.Instance.InstallerFolder(false, false), null));
+            bool isInsideGuiFolder = await Task.Run(() => PathHelper.InsideDirectory(Assembly.GetExecutingAssembly().Location, Paths.Instance.GuiFolder(false), null));
             bool callingAssemblyOnSfx = Assembly.GetExecutingAssembly().Location.Contains("7ZipSfx");
 
             // if inside Talrolia, move installer and self (self only if packed with 7zip sfx)
@@ -91,7 +91,7 @@ namespace DaltaLor.Desktop
                 }
 
                 string? movedExePath = null;
-                if (isInsideInstallerFolder | isInsideInstallerFolderRecheck)
+                if (isInsideInstallerFolder | isInsideGuiFolder)
                 {
                     DirectoryInfo toBeMovedRoot;
                     if (isInsideInstallerFolder)
@@ -612,7 +612,7 @@ namespace DaltaLor.Desktop
             if (!(await SetRights()))
             {
                 Logger.E("Could not set rights for the talrolia files, cannot continue update");
-                statusCallback(InstallerStatus.SettingRights);
+                statusCallback(InstallerStatus.RollingBack);
                 await RestoreOldInstallation();
                 return InstallerExitcode.SettingRightsFailed;
             }

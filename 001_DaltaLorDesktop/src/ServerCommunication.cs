@@ -154,7 +154,19 @@ namespace DaltaLor.Desktop
         };
       }
       var result = new InstallerWorkflow.UserSpecificTalroliaSetupParams();
-      var parsedResponse = JsonConvert.DeserializeObject<UserdataServerResponse>(resultString);
+      UserdataServerResponse parsedResponse;
+      try
+      {
+        parsedResponse = JsonConvert.DeserializeObject<UserdataServerResponse>(resultString);
+      }
+      catch (JsonException e)
+      {
+        Logger.W("Userdata response is no valid JSON (" + e.Message + ")");
+        return new InstallerWorkflow.TalroliaVersionRequestResult
+        {
+          Error = InstallerWorkflow.TalroliaVersionRequestError.InvalidResponseError
+        };
+      }
       // MinInstallerVersion is set before the error checks, so it is also present on the
       // OtherError result.
       result.MinInstallerVersion = parsedResponse?.minInstallerVersion ?? 0;
@@ -202,11 +214,14 @@ namespace DaltaLor.Desktop
     }
 
     /// <summary>
-    /// Copies only the known color keys; missing keys leave the Colorscheme defaults untouched.
+    /// Copies only the known color keys; missing keys, or no colorscheme at all, leave the
+    /// Colorscheme defaults untouched.
     /// </summary>
     private static Colorscheme GetColorschemeFromDict(IReadOnlyDictionary<string, string> parsedResponseColorscheme)
     {
       var colorscheme = new Colorscheme();
+      if (parsedResponseColorscheme == null)
+        return colorscheme;
       if (parsedResponseColorscheme.ContainsKey("background"))
         colorscheme.Background = parsedResponseColorscheme["background"];
       if (parsedResponseColorscheme.ContainsKey("highlight"))
@@ -351,12 +366,12 @@ namespace DaltaLor.Desktop
           }
 
           // Convert absolute progress (bytes downloaded) into relative progress (0% - 100%)
-          var relativeProgress = new Progress<long>(totalBytes => 
+          var relativeProgress = new MyProgress<long>(totalBytes => 
             progress.Report((float)totalBytes / contentLength.Value));
           // Use extension method to report progress while downloading
           await download.CopyToAsync(destination, 81920, relativeProgress);
-          // A final report of 1 ensures completion is signalled even when the last callback is
-          // lost or arrives late.
+          // A final report of 1 ensures completion is signalled, also when the body was empty or
+          // shorter than its announced length.
           progress.Report(1);
         }
       }

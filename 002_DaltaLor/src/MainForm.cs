@@ -148,9 +148,19 @@ namespace DaltaLor
                                 DownloadProgressAction = DisplayProgressAction,
                                 StatusCallback = DisplayInstallStatus
                             });
-                        // The version is recorded only after a successful update.
+                        // The version is recorded only after a successful update. Failure to
+                        // write it is only logged, and completion continues.
                         if (exitCode == InstallerExitcode.UpdateSuccess)
-                            logic.WriteVersionToConfig(version);
+                        {
+                            try
+                            {
+                                logic.WriteVersionToConfig(version);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.W($"Could not write version number {version} to config: {ex}", "GUI");
+                            }
+                        }
                         Application.Instance.Invoke(() => HandleInstallerComplete(exitCode, updateid));
                     });
                     break;

@@ -82,13 +82,14 @@ namespace DaltaLor
                 }
 
                 // Keys from the command line and the parameter file are merged; a key present in
-                // both, or repeated on the command line, makes ToDictionary throw, which the catch
-                // turns into an empty dictionary.
+                // both, or repeated on the command line, keeps its last value, so the parameter
+                // file wins.
                 var result =
                     plainConfigArgs
-                        .ToDictionary(x => x.Split(new[] { '=' }, 2)[0], x => x.Split(new[] { '=' }, 2)[1])
+                        .Select(x => new KeyValuePair<string, string>(x.Split(new[] { '=' }, 2)[0], x.Split(new[] { '=' }, 2)[1]))
                         .Concat(paramFileDict)
-                        .ToDictionary(x => x.Key, x => x.Value);
+                        .GroupBy(x => x.Key)
+                        .ToDictionary(x => x.Key, x => x.Last().Value);
 
                 return result;
             }

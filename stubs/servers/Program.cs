@@ -89,7 +89,7 @@ async Task<IResult> Userdata(HttpRequest request)
     {
         version = user.Version,
         disabledApids,
-        colorscheme = new Dictionary<string, string>(user.Colorscheme) { ["logoBase64"] = data.LogoBase64 },
+        colorscheme = user.Colorscheme == null ? null : new Dictionary<string, string>(user.Colorscheme) { ["logoBase64"] = data.LogoBase64 },
         wsserverurl = user.WsUrl,
         umsurl = user.UmsUrl,
         serverurl = user.Url,

@@ -63,6 +63,10 @@ public class ProgramTests
             Assert.True(File.Exists(Path.Combine(configDir, ".PRITEZO/Talrolia/gui/Talrolia.dll")));
             Assert.False(File.Exists(Path.Combine(configDir, ".PRITEZO/Talrolia/gui/started.txt")));
             Assert.False(Directory.Exists(Path.Combine(home, ".PRITEZO")));
+
+            // A later version may use a custom folder too; demo3 gets 6.13.0, without colours.
+            (exitCode, output) = InstallerProcess.Run(home, "/silent", "-k", "demo3", "-p", "secret8", "/configdir", Path.Combine(home, "later"), "/disablestart");
+            Assert.True(exitCode == 0, output);
         }
         finally
         {

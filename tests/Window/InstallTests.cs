@@ -61,6 +61,18 @@ public class InstallTests : IDisposable
     }
 
     [Fact]
+    public void UpdateSucceedsAlsoWhenItsVersionCannotBeRecorded()
+    {
+        InstallWithoutWindow("demo1", "secret1");
+        // A folder where the version file belongs makes recording the version fail.
+        Directory.CreateDirectory(Paths.Instance.VersionFile());
+
+        using var update = new FormUnderTest(StartAction.Update, "update", "updateversion=6.11.2", "updateid=U2");
+
+        update.WaitFor(() => update.Get<Label>("progressLabel").Text == update.T("INSTALLSUCCESS"), "the finished update");
+    }
+
+    [Fact]
     public void OverwritePromptNoKeepsTheExistingInstallation()
     {
         InstallWithoutWindow("demo2", "secret2");

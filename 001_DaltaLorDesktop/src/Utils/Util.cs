@@ -39,6 +39,9 @@ namespace DaltaLor.Desktop.Utils {
             using (var archive = OpenRead(zipPath)) {
                 foreach (var entry in archive.Entries) {
                     var entryOutputPath = Path.Combine(extractPath, entry.FullName);
+                    if (!PathHelper.InsideDirectory(entryOutputPath, extractPath)) {
+                        throw new IOException(entry.FullName + " lies outside " + extractPath);
+                    }
                     Directory.CreateDirectory(new FileInfo(entryOutputPath).Directory.FullName); 
 
                     if (entry.Name != string.Empty) {
@@ -52,6 +55,9 @@ namespace DaltaLor.Desktop.Utils {
             using (var archive = ZipStorer.Open(zipPath, FileAccess.Read)) {
                 foreach (var entry in archive.ReadCentralDir()) {
                     var entryOutputPath = Path.Combine(extractPath, entry.FilenameInZip);
+                    if (!PathHelper.InsideDirectory(entryOutputPath, extractPath)) {
+                        throw new IOException(entry.FilenameInZip + " lies outside " + extractPath);
+                    }
                     Directory.CreateDirectory(new FileInfo(entryOutputPath).Directory.FullName);
 
                     if (Path.GetFileName(entry.FilenameInZip) != string.Empty) {

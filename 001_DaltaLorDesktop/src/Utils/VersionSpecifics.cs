@@ -6,7 +6,7 @@ namespace DaltaLor.Desktop.Utils {
                 return false;
             }
             
-            bool ret = versionNr[0] == "6" && versionNr[1] == "12" && (int.TryParse(versionNr[2], out var buildNr) && buildNr >= 40);
+            bool ret = Version.TryParse(version, out var parsed) && parsed >= new Version(6, 12, 40);
             return ret;
         }
     }
