@@ -1,6 +1,7 @@
 using System.Text;
 using FendeLia.General.Helper;
 using FendeLia.General.IPC;
+using FendeLia.MacOS.Helpers;
 using static FendeLia.General.Helper.AssemblyVersionObjectComparer;
 
 namespace Tests.FendeLiaTests;
@@ -40,6 +41,23 @@ public class HelperTests
         Assert.Equal("ABC123", Arguments.GetParameterAfter("-k", args));
         Assert.Equal("secret", Arguments.GetParameterAfter("-p", args));
         Assert.Null(Arguments.GetParameterAfter("secret", args));
+        // An earlier argument that only contains the option is no match.
+        Assert.Equal("secret", Arguments.GetParameterAfter("-p", ["/configdir", "/tmp/my-programs", "-p", "secret"]));
+    }
+
+    [Fact]
+    public async Task AppLinkToABundleIsCreatedThenRemoved()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string bundle = Directory.CreateDirectory(Path.Combine(dir, "Talrolia.app")).FullName;
+        string links = Path.Combine(dir, "links");
+
+        await LinkHelper.CreateAppLink(bundle, links);
+        Assert.True(Directory.Exists(Path.Combine(links, "Talrolia.app")));
+        await LinkHelper.RemoveLink(bundle, links);
+
+        Assert.False(Path.Exists(Path.Combine(links, "Talrolia.app")));
+        Directory.Delete(dir, true);
     }
 
     [Fact]

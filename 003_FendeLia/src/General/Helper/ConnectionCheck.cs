@@ -106,11 +106,11 @@ namespace FendeLia.General.Helper
         {
             try
             {
-                var client = new TcpClient();
+                using var client = new TcpClient();
                 var connectionTask = client.ConnectAsync(host, port);
 
-                // A timeout returns false but leaves the connect attempt running; a refused
-                // connection throws and is also reported as false.
+                // A timeout returns false, and disposing the client ends the connect attempt; a
+                // refused connection throws and is also reported as false.
                 return (await Task.WhenAny(connectionTask, Task.Delay(timeout)) == connectionTask && client.Connected);
             }
             catch (Exception ex)

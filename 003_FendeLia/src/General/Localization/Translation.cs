@@ -134,7 +134,8 @@ namespace FendeLia.General.Localization
         /// </summary>
         private static Stream GetResourceStream(string filename)
         {
-            var assemblyRes = GetResourceFromAssembly(Assembly.GetEntryAssembly(), filename);
+            // A process without a managed entry assembly goes straight to the other assemblies.
+            var assemblyRes = Assembly.GetEntryAssembly() is Assembly entryAssembly ? GetResourceFromAssembly(entryAssembly, filename) : null;
 
             Assembly[] assemblies = AssemblyHelper.GetCallingLcAssemblies();
             foreach (Assembly assembly in assemblies)
@@ -162,7 +163,7 @@ namespace FendeLia.General.Localization
                                     + "calling-lc:" + string.Join(", ", assemblies.Select(a => a.FullName)) + ";"
                                     + "calling:" + Assembly.GetCallingAssembly().FullName + ";"
                                     + "executing:" + Assembly.GetExecutingAssembly().FullName + "entry: "
-                                    + Assembly.GetEntryAssembly().FullName +
+                                    + Assembly.GetEntryAssembly()?.FullName +
                                     ") and marked as embedded resource.");
             }
 
@@ -173,11 +174,11 @@ namespace FendeLia.General.Localization
         {
             try
             {
-                // Matches by name suffix, so "translations.csv" would also match a resource ending
-                // in "lab-translations.csv" if that comes first; First throws when nothing
-                // matches, which becomes null.
+                // Matches the whole name or its last part after a '.', so "translations.csv" does
+                // not match "lab-translations.csv"; First throws when nothing matches, which
+                // becomes null.
                 string resname = assemblyContainingResource.GetManifestResourceNames()
-                            .First(n => n.EndsWith(filename));
+                            .First(n => n == filename || n.EndsWith("." + filename));
                 Stream resourceStream = assemblyContainingResource.GetManifestResourceStream(resname);
                 return resourceStream;
             }

@@ -26,9 +26,9 @@ namespace FendeLia.MacOS.Helpers
 
 			Directory.CreateDirectory(appLinkPath);
 
-			string finalName = Path.Combine(appLinkPath, Path.GetFileNameWithoutExtension(path)); // for mac, a file has no extension
+			string finalName = Path.Combine(appLinkPath, Path.GetFileName(path)); // ln names the link like path, a bundle with its extension
 
-			if (File.Exists(finalName))
+			if (Path.Exists(finalName))
 			{
 				Logger.I("Won't create app link, because it already exists (" + finalName + ")");
 				return;
@@ -54,8 +54,8 @@ namespace FendeLia.MacOS.Helpers
 		public static async Task RemoveLink(string path, string destination)
 		{
 			string appLinkPath = PathHelper.CompleteMacOsUserPath(destination);
-			string finalName = Path.Combine(appLinkPath, Path.GetFileNameWithoutExtension(path)); // for mac, a file has no extension
-			if (!File.Exists(finalName))
+			string finalName = Path.Combine(appLinkPath, Path.GetFileName(path)); // ln names the link like path, a bundle with its extension
+			if (!Path.Exists(finalName))
 			{
 				Logger.I("Won't remove app link, because it does not exist (" + finalName + ")");
 				return;
@@ -63,7 +63,7 @@ namespace FendeLia.MacOS.Helpers
 
 			await Task.Run(() =>
 			{
-				var p = Process.Start(new ProcessStartInfo("unlink") { UseShellExecute = true, ArgumentList = { finalName } });
+				using var p = Process.Start(new ProcessStartInfo("unlink") { UseShellExecute = true, ArgumentList = { finalName } });
 
 				if (p?.Id == null) throw new Exception("Removing symbolic link did not work (process could not be started)");
 

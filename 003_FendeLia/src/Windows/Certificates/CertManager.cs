@@ -65,7 +65,8 @@ namespace FendeLia.Windows.Certificates
                 throw new ArgumentNullException(nameof(password));
             }
 
-            var installedCert = new X509Certificate2(pkcs12, password, storageFlags);
+            // The key is always persisted: a certificate in the store is of no use without it.
+            var installedCert = new X509Certificate2(pkcs12, password, storageFlags | X509KeyStorageFlags.PersistKeySet);
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             store.Add(installedCert);

@@ -45,7 +45,7 @@ namespace FendeLia.Windows.Helpers
                 shortcutName,
                 exePath,
                 description: description,
-                iconPath: null,
+                iconPath: iconPath,
                 args:args);
         }
 
@@ -110,7 +110,7 @@ namespace FendeLia.Windows.Helpers
 
             Directory.CreateDirectory(target);
 
-            CreateLink(target, shortcutName, exePath, description: description, iconPath: null, args: args);
+            CreateLink(target, shortcutName, exePath, description: description, iconPath: iconPath, args: args);
         }
 
         public void DeleteStartmenuFolder(string folderpathInStartmenu)

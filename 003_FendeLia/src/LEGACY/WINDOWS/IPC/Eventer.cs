@@ -37,40 +37,44 @@ namespace FendeLia.LEGACY.WINDOWS.IPC
                 using (var stream = sharedMemory.CreateViewStream())
                 {
                     var binaryWriter = new BinaryWriter(stream);
-                    var eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, eventName);
-                    var mutex = new Mutex(false, mutexName);
+                    using var eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, eventName);
+                    using var mutex = new Mutex(false, mutexName);
 
                     mutex.WaitOne();
-
-                    stream.Position = 0;
-                    if (message != null)
+                    try
                     {
-                        switch (Type.GetTypeCode(message.GetType()))
+                        stream.Position = 0;
+                        if (message != null)
                         {
-                            case TypeCode.String:
-                                binaryWriter.Write((string)message);
-                                break;
-                            case TypeCode.Int32:
-                                binaryWriter.Write((int)message);
-                                break;
-                            case TypeCode.Decimal:
-                                binaryWriter.Write((decimal)message);
-                                break;
-                            case TypeCode.Double:
-                                binaryWriter.Write((double)message);
-                                break;
-                            case TypeCode.Boolean:
-                                binaryWriter.Write((Boolean)message);
-                                break;
-                            case TypeCode.Object:
-                                binaryWriter.Write(SerializeToBytes(message));
-                                break;
+                            switch (Type.GetTypeCode(message.GetType()))
+                            {
+                                case TypeCode.String:
+                                    binaryWriter.Write((string)message);
+                                    break;
+                                case TypeCode.Int32:
+                                    binaryWriter.Write((int)message);
+                                    break;
+                                case TypeCode.Decimal:
+                                    binaryWriter.Write((decimal)message);
+                                    break;
+                                case TypeCode.Double:
+                                    binaryWriter.Write((double)message);
+                                    break;
+                                case TypeCode.Boolean:
+                                    binaryWriter.Write((Boolean)message);
+                                    break;
+                                case TypeCode.Object:
+                                    binaryWriter.Write(SerializeToBytes(message));
+                                    break;
+                            }
                         }
+
+                        eventWaitHandle.Set();
                     }
-
-                    eventWaitHandle.Set();
-
-                    mutex.ReleaseMutex();
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
 
                     Thread.Sleep(1000); // wir müssen warten bevor sender die Memory entfernt
                 }
