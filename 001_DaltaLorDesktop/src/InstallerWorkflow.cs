@@ -666,8 +666,8 @@ namespace DaltaLor.Desktop
 
             // on flutter era, keep autostart enabled, this time by default. can be disabled in settings by user anytime.
             string[] splitVersion = version.Version?.Split('.') ?? [];
-            if(splitVersion.Length == 3 && splitVersion[0] == "6" && splitVersion[1] == "12" &&
-                int.TryParse(splitVersion[2], out int subversion) && subversion >= 40)
+            if(splitVersion.Length == 3 && Version.TryParse(version.Version, out var flutterVersion) &&
+                flutterVersion >= new Version(6, 12, 40))
             {
                 statusCallback(InstallerStatus.WritingOsAutostartEntry);
                 if (!(await EnableAutostart(Paths.Instance.IsInstalledAtCustomPath)))

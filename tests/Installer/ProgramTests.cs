@@ -64,9 +64,13 @@ public class ProgramTests
             Assert.False(File.Exists(Path.Combine(configDir, ".PRITEZO/Talrolia/gui/started.txt")));
             Assert.False(Directory.Exists(Path.Combine(home, ".PRITEZO")));
 
-            // A later version may use a custom folder too; demo3 gets 6.13.0, without colours.
+            // A later version may use a custom folder too and gets the autostart entry; demo3 gets
+            // 6.13.0, without colours.
+            string autostart = Path.Combine(home, ".config/autostart/Talrolia.desktop");
+            File.Delete(autostart);
             (exitCode, output) = InstallerProcess.Run(home, "/silent", "-k", "demo3", "-p", "secret8", "/configdir", Path.Combine(home, "later"), "/disablestart");
             Assert.True(exitCode == 0, output);
+            Assert.True(File.Exists(autostart));
         }
         finally
         {
