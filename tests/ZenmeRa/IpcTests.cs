@@ -53,4 +53,94 @@ public class IpcTests
             File.Delete(file);
         }
     }
+
+    private static FileReadCommunication<ToGuiCommand, ToGuiMessage> Reader(List<object> received) =>
+        new(new Dictionary<ToGuiCommand, Action<object>>
+        {
+            { ToGuiCommand.StatusChanged, data => { lock (received) received.Add(data); } },
+        }, ToGuiCommandDataMapping);
+
+    private static async Task<int> CountAfterWait(List<object> received, int expected)
+    {
+        for (int i = 0; i < 100 && received.Count < expected; i++)
+            await Task.Delay(50);
+        await Task.Delay(200);
+        lock (received)
+            return received.Count;
+    }
+
+    [Fact]
+    public async Task FileIpcListensOnceTheMissingFileExists()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "zenmera-ipc-" + Guid.NewGuid().ToString("N"));
+        var received = new List<object>();
+        var reader = Reader(received);
+        var writer = new FileWriteCommunication<ToGuiCommand, ToGuiMessage>();
+        try
+        {
+            Assert.False(await reader.StartListening(file));
+            Assert.True(writer.StartWriting(file));
+            Assert.True(await reader.StartListening(file));
+            writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done });
+            Assert.Equal(1, await CountAfterWait(received, 1));
+        }
+        finally
+        {
+            reader.StopListening();
+            writer.StopWriting();
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task FileIpcStopsTheLoopOfAStartRightAfterAStop()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "zenmera-ipc-" + Guid.NewGuid().ToString("N"));
+        var received = new List<object>();
+        var reader = Reader(received);
+        var writer = new FileWriteCommunication<ToGuiCommand, ToGuiMessage>();
+        try
+        {
+            Assert.True(writer.StartWriting(file));
+            Assert.True(await reader.StartListening(file));
+            await Task.Delay(200);
+            reader.StopListening();
+            Assert.True(await reader.StartListening(file));
+            await Task.Delay(200);
+            reader.StopListening();
+            writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done });
+            Assert.Equal(0, await CountAfterWait(received, 1));
+        }
+        finally
+        {
+            reader.StopListening();
+            writer.StopWriting();
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task FileIpcDeliversTheNextPairAfterAPayloadThatCannotBeWritten()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "zenmera-ipc-" + Guid.NewGuid().ToString("N"));
+        var received = new List<object>();
+        var reader = Reader(received);
+        var writer = new FileWriteCommunication<ToGuiCommand, ToGuiMessage>();
+        try
+        {
+            Assert.True(writer.StartWriting(file));
+            Assert.True(await reader.StartListening(file));
+            Assert.ThrowsAny<Exception>(() => writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, null));
+            writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done, Timestamp = 7 });
+            Assert.Equal(1, await CountAfterWait(received, 1));
+            var data = Assert.IsType<StatusChangedData>(received[0]);
+            Assert.Equal((Enums.Status.Done, 7L), (data.Status, data.Timestamp));
+        }
+        finally
+        {
+            reader.StopListening();
+            writer.StopWriting();
+            File.Delete(file);
+        }
+    }
 }

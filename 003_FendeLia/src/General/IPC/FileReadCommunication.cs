@@ -84,10 +84,13 @@ namespace FendeLia.General.IPC
                 }
                 catch (DirectoryNotFoundException ex)
                 {
+                    // Every failed start cancels its source, so a later StartListening can start.
+                    tokenSource.Cancel();
                     throw new ArgumentException("wrong filePath (directory not found)", ex);
                 }
                 catch (PathTooLongException ex)
                 {
+                    tokenSource.Cancel();
                     throw new ArgumentException("wrong filePath (too long)", ex);
                 }
                 catch (FileNotFoundException)
@@ -109,12 +112,14 @@ namespace FendeLia.General.IPC
                     else
                     {
                         Logger.W("File " + filePath + " does not exist, cannot open.", nameof(FileReadCommunication<TC, TM>));
+                        tokenSource.Cancel();
                         return false;
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.W($"Open error with file {filePath} ({ex.Message}).", nameof(FileReadCommunication<TC, TM>));
+                    tokenSource.Cancel();
                     return false;
                 }
             }
@@ -130,6 +135,7 @@ namespace FendeLia.General.IPC
             catch (Exception ex)
             {
                 Logger.W("StartListening could open file but failed to start listen task (" + ex.Message + ")", nameof(FileReadCommunication<TC, TM>));
+                tokenSource.Cancel();
                 return false;
             }
         }
@@ -141,6 +147,9 @@ namespace FendeLia.General.IPC
         private async Task DoListen()
         {
             var br = new BinaryReader(fs);
+            // The source this loop was started with; a StartListening after a stop puts the next
+            // loop's source in the field.
+            var source = tokenSource;
 
             try
             {
@@ -232,9 +241,16 @@ namespace FendeLia.General.IPC
             }
             catch (OperationCanceledException)
             {
-                // Clears the source so a later StartListening creates a fresh one.
-                tokenSource.Dispose();
-                tokenSource = null;
+                // Clears the source so a later StartListening creates a fresh one, unless that
+                // already happened and the field holds the next loop's source.
+                lock (listenActiveLock)
+                {
+                    if (tokenSource == source)
+                    {
+                        tokenSource.Dispose();
+                        tokenSource = null;
+                    }
+                }
             }
             catch (Exception ex)
             {

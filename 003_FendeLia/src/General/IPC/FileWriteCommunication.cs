@@ -61,10 +61,13 @@ namespace FendeLia.General.IPC
                 }
 
                 var command = cmdMsg.GetCommand();
+                // Where this pair starts, so a payload that cannot be written takes its command
+                // back out of the stream.
+                var pairStart = fs.Position;
                 Logger.V($"Serializing command ({cmdMsg.GetType()}/{command.GetType()})", nameof(FileWriteCommunication<TC, TM>));
                 Serializer.SerializeWithLengthPrefix(fs, cmdMsg, PrefixStyle.Base128);
 
-                Logger.V($"Serializing data ({data.GetType()})", nameof(FileWriteCommunication<TC, TM>));
+                Logger.V($"Serializing data ({data?.GetType()})", nameof(FileWriteCommunication<TC, TM>));
 
                 try
                 {
@@ -90,6 +93,7 @@ namespace FendeLia.General.IPC
                     Logger.D("Error while serializing message using type: " + ex.Message);
                     Logger.V($"{ex.StackTrace} {ex.InnerException?.Message} {ex.InnerException?.StackTrace}");
                     Console.WriteLine(ex);
+                    fs.SetLength(pairStart);
                     throw;
                 }
 

@@ -15,15 +15,18 @@ namespace FendeLia.General.IPC;
 public static class ParamFile
 {
     /// <summary>
-    /// Returns "" for null or empty input, so callers can always append the result to an argument
-    /// line.
+    /// Returns "" for null or empty input, or when the file cannot be written, so callers can always
+    /// append the result to an argument line.
     /// </summary>
     public static string WriteAndGetArgument(Dictionary<string, string> input)
     {
         if (input == null || input.Count == 0)
             return "";
+        var path = Write(input);
+        if (path == null)
+            return "";
         // The path is Base64-encoded so spaces or quotes in it survive command-line splitting.
-        return " paramfile=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(Write(input)));
+        return " paramfile=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(path));
     }
 
     public static Dictionary<string, string> ReadFromArgument(string parameter, bool delete = true)
