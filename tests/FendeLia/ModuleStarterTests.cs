@@ -110,4 +110,57 @@ public class ModuleStarterTests
         Assert.Equal(1, Volatile.Read(ref starts));
         Assert.False(starter.IsUp());
     }
+
+    [Fact]
+    public void IntervalStarterStartsNothingAfterStopModule()
+    {
+        int starts = 0;
+        var stopped = new ManualResetEventSlim();
+        IntervalModuleStarter starter = null;
+        starter = new IntervalModuleStarter("/bin/sleep", "30", 1, startSuccessCallback: _ =>
+        {
+            if (Interlocked.Increment(ref starts) == 1)
+            {
+                // The callback runs inside the starter's lock, so the tick due after 1 s waits there while the module stops.
+                Thread.Sleep(1500);
+                starter.StopModule();
+                stopped.Set();
+            }
+        });
+        using (starter)
+        {
+            starter.StartModule();
+            Assert.True(stopped.Wait(10000));
+            Thread.Sleep(1000);
+            Assert.Equal(1, Volatile.Read(ref starts));
+            Assert.False(starter.IsUp());
+        }
+    }
+
+    [Fact]
+    public void ContinuousStarterStartsTheModuleAgainAfterARestartFailed()
+    {
+        string exe = Path.Combine(Path.GetTempPath(), "module-" + Guid.NewGuid().ToString("N"));
+        File.Copy("/bin/true", exe);
+        int tries = 0, starts = 0;
+        using var starter = new ContinuousModuleStarter(exe, "",
+            autoReconnectCallback: () => Interlocked.Increment(ref tries),
+            autoReconnectSuccessCallback: () => Interlocked.Increment(ref starts));
+        try
+        {
+            starter.StartModule();
+            Assert.True(WaitFor(() => Volatile.Read(ref starts) == 1, 5000));
+            File.Delete(exe);
+
+            // The check runs every 5 seconds: the first one after the exit cannot start the missing module, the next one starts it.
+            Assert.True(WaitFor(() => Volatile.Read(ref tries) == 2, 10000));
+            Thread.Sleep(1000);
+            File.Copy("/bin/true", exe);
+            Assert.True(WaitFor(() => Volatile.Read(ref starts) == 2, 10000));
+        }
+        finally
+        {
+            File.Delete(exe);
+        }
+    }
 }

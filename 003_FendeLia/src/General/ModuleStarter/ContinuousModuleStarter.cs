@@ -79,8 +79,8 @@ public class ContinuousModuleStarter : IModuleStarter
         {
             lock (moduleThreadLock)
             {
-                // Set by a stop or by the abort condition; once true, later ticks return here and
-                // nothing is started again.
+                // Set by a stop, by Dispose or by the abort condition; once true, later ticks return
+                // here and nothing is started again.
                 if (stopInProgress)
                 {
                     SystemLogger.I($"Won't start {exePath} anymore, closing requested",
@@ -112,9 +112,10 @@ public class ContinuousModuleStarter : IModuleStarter
                         } 
                     }
                     
-                    // Releases the handle of the exited process before the field is replaced by
-                    // the new one.
+                    // Releases the handle of the exited process and clears the field, so a start
+                    // that fails below leaves no disposed process for the next tick.
                     process?.Dispose();
+                    process = null;
 
                     if (launcherPath != null)
                     {
@@ -213,9 +214,9 @@ public class ContinuousModuleStarter : IModuleStarter
                 exitAction?.Invoke(null);
             }
         }
-        catch
+        catch (Exception ex)
         {
-            SystemLogger.D("Module stopped.");
+            SystemLogger.E("Module stopped, but its exit could not be handled: " + ex.Message, "ContinuousModuleStarter");
         }
     }
 
@@ -305,8 +306,8 @@ public class ContinuousModuleStarter : IModuleStarter
                 stopInProgress = true;
             }
 
-            // The kill path runs outside the lock, so the 2 s wait does not block ticks or IsUp;
-            // ticks return early since stopInProgress is already set.
+            // The 2 s wait runs outside the lock, so it does not block ticks or IsUp; ticks return
+            // early since stopInProgress is already set. The kill itself takes the lock again.
             if (!success)
             {
                 SystemLogger.I($"Sending kill command to module '{exePath}' (PID {process?.Id}) if still running in 2s.",
@@ -314,10 +315,13 @@ public class ContinuousModuleStarter : IModuleStarter
                 await Task.Delay(2000);
                 SystemLogger.D("Waited 2000ms, trying to kill now");
 
-                process?.Kill();
-                process?.Dispose();
+                lock (moduleThreadLock)
+                {
+                    process?.Kill();
+                    process?.Dispose();
 
-                process = null;
+                    process = null;
+                }
             }
 
             SystemLogger.I("Stopped module '" + this.exePath + "' ", "ContinuousModuleStarter");
@@ -373,6 +377,8 @@ public class ContinuousModuleStarter : IModuleStarter
         lock (moduleThreadLock)
         {
             SystemLogger.D("Disposing ContinuousModuleStarter for " + Path.GetFileName(exePath) + " now...");
+            // Ticks and the first start already waiting on the lock return without starting.
+            stopInProgress = true;
             
             try
             {

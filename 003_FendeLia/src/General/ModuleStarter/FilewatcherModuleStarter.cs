@@ -313,42 +313,55 @@ public class FilewatcherModuleStarter : IFilewatcherModuleStarter
         Logger.D($"{waitTimeBeforeLaunch.TotalMilliseconds}ms expired",
                         "FilewatcherModuleStarter-" + callIdentifierHash);
 
-        // check whether file exists and we can open it
-        var waitForFileUnlockRes = await FileHelper.WaitForFileLockReleased(file, this.maximumTimeFileBusyCheck,
-            this.waitTimeBetweenBusyChecks);
-        // null means the file no longer exists; false means the lock was still held after the
-        // maximum wait, and the start is tried anyway.
-        if (waitForFileUnlockRes != null)
+        try
         {
-            if (waitForFileUnlockRes == false)
+            // check whether file exists and we can open it
+            var waitForFileUnlockRes = await FileHelper.WaitForFileLockReleased(file, this.maximumTimeFileBusyCheck,
+                this.waitTimeBetweenBusyChecks);
+            // null means the file no longer exists; false means the lock was still held after the
+            // maximum wait, and the start is tried anyway.
+            if (waitForFileUnlockRes != null)
             {
-                Logger.W(
-                    $"File launch will probably not be successful, could not achieve lock after {this.maximumTimeFileBusyCheck}ms. Trying anyways.",
-                    "FilewatcherModuleStarter-" + callIdentifierHash);
+                if (waitForFileUnlockRes == false)
+                {
+                    Logger.W(
+                        $"File launch will probably not be successful, could not achieve lock after {this.maximumTimeFileBusyCheck}ms. Trying anyways.",
+                        "FilewatcherModuleStarter-" + callIdentifierHash);
+                }
+
+                Logger.D($"File created ({e.ChangeType}), starting module: '{file}'",
+                                "FilewatcherModuleStarter-" + callIdentifierHash);
+
+                // still exists, launch watched file now
+                await Task.Run(() => StartModule(file));
             }
-
-            Logger.D($"File created ({e.ChangeType}), starting module: '{file}'",
-                            "FilewatcherModuleStarter-" + callIdentifierHash);
-
-            // still exists, launch watched file now
-            await Task.Run(() => StartModule(file));
-        }
-        else
-        {
-            Logger.W("Will not launch file " + e.Name + " because it doesn't exist anymore.",
-                            "FilewatcherModuleStarter-" + callIdentifierHash);
-        }
-
-        // Same lock order as the other places that hold both, filesBeingLaunched outside and
-        // filesToBeLaunched inside, so the two locks cannot deadlock.
-        lock (filesBeingLaunched)
-        {
-            lock (filesToBeLaunched)
+            else
             {
-                filesToBeLaunched.Remove(file);
+                Logger.W("Will not launch file " + e.Name + " because it doesn't exist anymore.",
+                                "FilewatcherModuleStarter-" + callIdentifierHash);
             }
+        }
+        catch (Exception exception)
+        {
+            // Caught here, since Watcher_Changed's catch does not reach past the first await. A
+            // start that threw, e.g. on a bad argFormat, frees the file as a failed start does.
+            Logger.W("Could not launch file " + e.Name + " (message: " + exception.Message + ")",
+                            "FilewatcherModuleStarter-" + callIdentifierHash);
+            currentlyRunningModules.TryRemove(file, out _);
+        }
+        finally
+        {
+            // Same lock order as the other places that hold both, filesBeingLaunched outside and
+            // filesToBeLaunched inside, so the two locks cannot deadlock.
+            lock (filesBeingLaunched)
+            {
+                lock (filesToBeLaunched)
+                {
+                    filesToBeLaunched.Remove(file);
+                }
 
-            filesBeingLaunched.Remove(file);
+                filesBeingLaunched.Remove(file);
+            }
         }
     }
 

@@ -52,6 +52,13 @@ public class IntervalModuleStarter : IModuleStarter
         {
             lock (moduleThreadLock)
             {
+                // A tick or the first start that waited here while StopModule or Dispose ran finds
+                // the timer stopped and starts nothing.
+                if (!checkTimer.Enabled)
+                {
+                    return;
+                }
+
                 if (process == null || process.HasExited)
                 {
                     if (process != null)
@@ -203,9 +210,10 @@ public class IntervalModuleStarter : IModuleStarter
                     return;
                 }
 
-                // The whole stop, including the 2 s sleep, runs under the lock, blocking ticks and
-                // IsUp in the meantime.
-                if (!process.CloseMainWindow())
+                // The whole stop, including the 2 s waits, runs under the lock, blocking ticks and
+                // IsUp in the meantime. A module that got the close request has 2 s to exit before
+                // it is killed as well.
+                if (!process.CloseMainWindow() || !process.WaitForExit(2000))
                 {
                     SystemLogger.I($"Close request to module '{exePath}' was not successful, killing process (PID {process?.Id}) in 2s.",
                                     "IntervalModuleStarter");

@@ -51,6 +51,9 @@ namespace FendeLia.General.ModuleStarter
                     throw new Exception("Process is null after start");
                 }
 
+                // Read now, since the process object is disposed once it has exited.
+                var pid = process.Id;
+
                 // Exited is raised only when EnableRaisingEvents is set, so this must stay before
                 // the handlers are relied on.
                 process.EnableRaisingEvents = true;
@@ -81,16 +84,19 @@ namespace FendeLia.General.ModuleStarter
                     };
                 }
 
+                // Added last, so the handlers above read the exit state before the handle is
+                // released.
+                process.Exited += (sender, args) => process.Dispose();
 
                 var loggingMsg = launcherPath == null
-                    ? $"Started module '{exePath}' (PID {process?.Id}) with args {arguments}."
-                    : $"Started module '{exePath}' by launcher '{launcherPath}' (PID {process?.Id}) with args {arguments}.";
+                    ? $"Started module '{exePath}' (PID {pid}) with args {arguments}."
+                    : $"Started module '{exePath}' by launcher '{launcherPath}' (PID {pid}) with args {arguments}.";
                 Logger.I(loggingMsg, nameof(OnetimeModuleStarter));
 
 
                 // Only the process id is returned and the process object is not kept, so callers
                 // cannot wait on it through this method; waitTimeout is not used here.
-                return process?.Id;
+                return pid;
             }
             catch (Exception e)
             {
