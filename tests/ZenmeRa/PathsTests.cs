@@ -18,6 +18,7 @@ public class PathsTests
             Assert.Equal(Path.Combine(main, "con2lab"), paths.Con2LabFolder());
             Assert.Equal(Path.Combine(main, "con2lab", "con2lab.dll"), paths.C2LExe());
             Assert.Equal(Path.Combine(main, "config", "con2lab.enc.json"), paths.EncJsonConfig());
+            Assert.Equal(Path.Combine(main, "installertemp", "installer.dll"), paths.TemporaryMacosFullInstallerExe());
             Assert.True(paths.IsInstalledAtCustomPath);
             // A base that already is the installation folder is used as it is.
             Assert.Equal(main, new Paths(main).MainFolder(false));

@@ -62,9 +62,9 @@ namespace ZenmeRa.Startmenu
 						// Written as yyyyMMdd from local time, e.g. 20240131, the date form
 						// Add/Remove Programs reads.
 						key.SetValue("InstallDate",         DateTime.Now.ToString("yyyyMMdd"));     //string (custom)
-						// The installer path is not quoted, so a path with spaces is passed
-						// exactly as stored here.
-						key.SetValue("UninstallString",     installerPath + " uninstall");
+						// The installer path is quoted, so a path with spaces stays one
+						// argument.
+						key.SetValue("UninstallString",     "\"" + installerPath + "\" uninstall");
 					}
 					finally
 					{

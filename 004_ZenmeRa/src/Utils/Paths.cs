@@ -530,7 +530,7 @@ namespace ZenmeRa.Utils
         // self copied installer executale (app) that needs to be started
         public string TemporaryMacosFullInstallerExe(string temporaryPath = null)
         {
-            var folder = !string.IsNullOrWhiteSpace(temporaryPath) ? temporaryPath : TemporaryMacosInstallerExe();
+            var folder = !string.IsNullOrWhiteSpace(temporaryPath) ? temporaryPath : TemporaryMacosInstallerFolder();
 
             if (OsHelper.OnMacOs())
             {

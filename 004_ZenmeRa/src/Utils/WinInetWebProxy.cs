@@ -13,10 +13,10 @@ namespace ZenmeRa.Utils
         [DllImport("winhttp.dll", SetLastError = true)]
         private static extern bool WinHttpGetIEProxyConfigForCurrentUser(out WINHTTP_CURRENT_USER_IE_PROXY_CONFIG pProxyConfig);
 
-        [DllImport("winhttp.dll", SetLastError = true)]
+        [DllImport("winhttp.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern IntPtr WinHttpOpen(string pwszUserAgent, int dwAccessType, string pwszProxyName, string pwszProxyBypass, int dwFlags);
 
-        [DllImport("winhttp.dll", SetLastError = true)]
+        [DllImport("winhttp.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool WinHttpGetProxyForUrl(IntPtr hSession, string lpcwszUrl, ref WINHTTP_AUTOPROXY_OPTIONS pAutoProxyOptions, out WINHTTP_PROXY_INFO pProxyInfo);
 
         [DllImport("winhttp.dll", SetLastError = true)]
