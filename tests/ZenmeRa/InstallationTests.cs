@@ -73,7 +73,7 @@ public class InstallationTests : IDisposable
             LinuxStartmenu.CreateStartmenuEntry(Paths.Instance.FullGuiExe(), "dotnet");
             Assert.True(autostart.EnableAutostart());
             Assert.Equal(File.ReadAllText(LinuxStartmenu.desktopFilePath), File.ReadAllText(LinuxStartmenu.autostartDesktopFilePath));
-            Assert.Contains("Exec =          dotnet " + Paths.Instance.FullGuiExe(), File.ReadAllText(LinuxStartmenu.autostartDesktopFilePath));
+            Assert.Contains("Exec =          \"dotnet\" \"" + Paths.Instance.FullGuiExe() + "\"", File.ReadAllText(LinuxStartmenu.autostartDesktopFilePath));
 
             Assert.True(autostart.DisableAutostart());
             Assert.False(File.Exists(LinuxStartmenu.autostartDesktopFilePath));

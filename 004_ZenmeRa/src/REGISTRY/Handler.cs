@@ -26,7 +26,7 @@ public class Handler : IDisposable
         // normally non-null after construction.
         if (usersKey is null)
         {
-            Registry.CurrentUser.CreateSubKey(REGISTRYUSERDATAFOLDER);
+            Registry.CurrentUser.CreateSubKey(REGISTRYUSERDATAFOLDER).Dispose();
             usersKey = Registry.CurrentUser.OpenSubKey(REGISTRYUSERDATAFOLDER, true);
         }
     }
@@ -47,7 +47,8 @@ public class Handler : IDisposable
         {
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\", true);
 
-            if (key?.OpenSubKey("Pritezo GmbH") is not null)
+            using RegistryKey? companyKey = key?.OpenSubKey("Pritezo GmbH");
+            if (companyKey is not null)
             {
                 key.DeleteSubKeyTree("Pritezo GmbH");
             }

@@ -44,7 +44,7 @@ public class LinuxStartmenu
             OnlyShowIn =    KDE;GNOME;Unity;XFCE;
 
             Terminal =      false
-            Exec =          {launcher} {lcPath}
+            Exec =          "{launcher}" "{lcPath}"
             StartupNotify = true
 
             """;
@@ -74,8 +74,11 @@ public class LinuxStartmenu
             File.Delete(autostartDesktopFilePath);
         }
 
-        // File.Delete does not throw when the file is absent, so this needs no existence check.
-        File.Delete(desktopFilePath);
+        // File.Delete throws when the folder is absent, so the file is checked first as well.
+        if (File.Exists(desktopFilePath))
+        {
+            File.Delete(desktopFilePath);
+        }
 
         if (File.Exists(lcIconPath))
         {
