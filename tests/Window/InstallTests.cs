@@ -73,6 +73,26 @@ public class InstallTests : IDisposable
     }
 
     [Fact]
+    public void RegisterOptionsAreAskedAgainWhenAFailedInstallIsRetried()
+    {
+        window.Install("brokenmulti", "secret9");
+        ConfirmRegisterOptionsThenWaitForTheFailedUnzip();
+
+        window.Click("installButton");
+        ConfirmRegisterOptionsThenWaitForTheFailedUnzip();
+    }
+
+    /// <summary>The options are awaited only after the unzip, so the failure shows while they are asked.</summary>
+    private void ConfirmRegisterOptionsThenWaitForTheFailedUnzip()
+    {
+        window.WaitFor(() => window.Get<StackLayout>("registerOptionsStackLayout").Visible
+            && window.Get<Label>("progressLabel").Text == Failure(InstallerExitcode.UnzipFailed), "the failed unzip under the register options prompt");
+        window.Click("registerOptionsConfirmButton");
+        Assert.False(window.Visible("registerOptionsStackLayout"));
+        Assert.True(Ui.Run(InputEnabled));
+    }
+
+    [Fact]
     public void OverwritePromptNoKeepsTheExistingInstallation()
     {
         InstallWithoutWindow("demo2", "secret2");
