@@ -54,11 +54,30 @@ public class IpcTests
         }
     }
 
-    private static FileReadCommunication<ToGuiCommand, ToGuiMessage> Reader(List<object> received) =>
-        new(new Dictionary<ToGuiCommand, Action<object>>
+    /// <summary>
+    /// Runs test with a reader (StatusChanged only) and a writer on a fresh file name; stops both
+    /// and deletes the file afterwards.
+    /// </summary>
+    private static async Task WithReaderAndWriter(Func<string, FileReadCommunication<ToGuiCommand, ToGuiMessage>, FileWriteCommunication<ToGuiCommand, ToGuiMessage>, List<object>, Task> test)
+    {
+        string file = Path.Combine(Path.GetTempPath(), "zenmera-ipc-" + Guid.NewGuid().ToString("N"));
+        var received = new List<object>();
+        var reader = new FileReadCommunication<ToGuiCommand, ToGuiMessage>(new Dictionary<ToGuiCommand, Action<object>>
         {
             { ToGuiCommand.StatusChanged, data => { lock (received) received.Add(data); } },
         }, ToGuiCommandDataMapping);
+        var writer = new FileWriteCommunication<ToGuiCommand, ToGuiMessage>();
+        try
+        {
+            await test(file, reader, writer, received);
+        }
+        finally
+        {
+            reader.StopListening();
+            writer.StopWriting();
+            File.Delete(file);
+        }
+    }
 
     private static async Task<int> CountAfterWait(List<object> received, int expected)
     {
@@ -70,77 +89,38 @@ public class IpcTests
     }
 
     [Fact]
-    public async Task FileIpcListensOnceTheMissingFileExists()
+    public Task FileIpcListensOnceTheMissingFileExists() => WithReaderAndWriter(async (file, reader, writer, received) =>
     {
-        string file = Path.Combine(Path.GetTempPath(), "zenmera-ipc-" + Guid.NewGuid().ToString("N"));
-        var received = new List<object>();
-        var reader = Reader(received);
-        var writer = new FileWriteCommunication<ToGuiCommand, ToGuiMessage>();
-        try
-        {
-            Assert.False(await reader.StartListening(file));
-            Assert.True(writer.StartWriting(file));
-            Assert.True(await reader.StartListening(file));
-            writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done });
-            Assert.Equal(1, await CountAfterWait(received, 1));
-        }
-        finally
-        {
-            reader.StopListening();
-            writer.StopWriting();
-            File.Delete(file);
-        }
-    }
+        Assert.False(await reader.StartListening(file));
+        Assert.True(writer.StartWriting(file));
+        Assert.True(await reader.StartListening(file));
+        writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done });
+        Assert.Equal(1, await CountAfterWait(received, 1));
+    });
 
     [Fact]
-    public async Task FileIpcStopsTheLoopOfAStartRightAfterAStop()
+    public Task FileIpcStopsTheLoopOfAStartRightAfterAStop() => WithReaderAndWriter(async (file, reader, writer, received) =>
     {
-        string file = Path.Combine(Path.GetTempPath(), "zenmera-ipc-" + Guid.NewGuid().ToString("N"));
-        var received = new List<object>();
-        var reader = Reader(received);
-        var writer = new FileWriteCommunication<ToGuiCommand, ToGuiMessage>();
-        try
-        {
-            Assert.True(writer.StartWriting(file));
-            Assert.True(await reader.StartListening(file));
-            await Task.Delay(200);
-            reader.StopListening();
-            Assert.True(await reader.StartListening(file));
-            await Task.Delay(200);
-            reader.StopListening();
-            writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done });
-            Assert.Equal(0, await CountAfterWait(received, 1));
-        }
-        finally
-        {
-            reader.StopListening();
-            writer.StopWriting();
-            File.Delete(file);
-        }
-    }
+        Assert.True(writer.StartWriting(file));
+        Assert.True(await reader.StartListening(file));
+        await Task.Delay(200);
+        reader.StopListening();
+        Assert.True(await reader.StartListening(file));
+        await Task.Delay(200);
+        reader.StopListening();
+        writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done });
+        Assert.Equal(0, await CountAfterWait(received, 1));
+    });
 
     [Fact]
-    public async Task FileIpcDeliversTheNextPairAfterAPayloadThatCannotBeWritten()
+    public Task FileIpcDeliversTheNextPairAfterAPayloadThatCannotBeWritten() => WithReaderAndWriter(async (file, reader, writer, received) =>
     {
-        string file = Path.Combine(Path.GetTempPath(), "zenmera-ipc-" + Guid.NewGuid().ToString("N"));
-        var received = new List<object>();
-        var reader = Reader(received);
-        var writer = new FileWriteCommunication<ToGuiCommand, ToGuiMessage>();
-        try
-        {
-            Assert.True(writer.StartWriting(file));
-            Assert.True(await reader.StartListening(file));
-            Assert.ThrowsAny<Exception>(() => writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, null));
-            writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done, Timestamp = 7 });
-            Assert.Equal(1, await CountAfterWait(received, 1));
-            var data = Assert.IsType<StatusChangedData>(received[0]);
-            Assert.Equal((Enums.Status.Done, 7L), (data.Status, data.Timestamp));
-        }
-        finally
-        {
-            reader.StopListening();
-            writer.StopWriting();
-            File.Delete(file);
-        }
-    }
+        Assert.True(writer.StartWriting(file));
+        Assert.True(await reader.StartListening(file));
+        Assert.ThrowsAny<Exception>(() => writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, null));
+        writer.SendMessage(new ToGuiMessage { Command = ToGuiCommand.StatusChanged }, new StatusChangedData { Status = Enums.Status.Done, Timestamp = 7 });
+        Assert.Equal(1, await CountAfterWait(received, 1));
+        var data = Assert.IsType<StatusChangedData>(received[0]);
+        Assert.Equal((Enums.Status.Done, 7L), (data.Status, data.Timestamp));
+    });
 }
