@@ -84,14 +84,12 @@ namespace DaltaLor
                 // Keys from the command line and the parameter file are merged; a key present in
                 // both, or repeated on the command line, keeps its last value, so the parameter
                 // file wins.
-                var result =
+                return
                     plainConfigArgs
                         .Select(x => new KeyValuePair<string, string>(x.Split(new[] { '=' }, 2)[0], x.Split(new[] { '=' }, 2)[1]))
                         .Concat(paramFileDict)
                         .GroupBy(x => x.Key)
                         .ToDictionary(x => x.Key, x => x.Last().Value);
-
-                return result;
             }
             catch (Exception ex)
             {
