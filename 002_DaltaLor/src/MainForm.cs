@@ -760,7 +760,7 @@ namespace DaltaLor
             }
             // The callback is cleared after use, so the status display updates the top label
             // again.
-            apidChosenCallback((int?)selectedApid);
+            apidChosenCallback(selectedApid);
             apidChosenCallback = null;
             // set GUI to standard installation procedure
             if (lastInstallStatus != null)
