@@ -66,7 +66,7 @@ namespace DaltaLor
         /// anything is shown, so the first language shown is at index 2 % count. With two languages
         /// that is index 0, with three it is index 2.
         /// </summary>
-        private int language = 1;
+        private int languageIndex = 1;
 
         public MainForm(ILogicInterface logic, StartAction startAction, Startoptions startOptions)
         {
@@ -1026,8 +1026,8 @@ namespace DaltaLor
             string[] languages = logic.GetLanguageList();
             // Pre-increment and then modulo, so clicking cycles through the list and wraps. With
             // three languages the index goes 2 → 0 → 1 → 2.
-            language = ++language % languages.Length;
-            ChangeLanguage(languages[language]);
+            languageIndex = ++languageIndex % languages.Length;
+            ChangeLanguage(languages[languageIndex]);
         }
 
         private void ChangeLanguage(string langcode = null)
