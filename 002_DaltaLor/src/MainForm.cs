@@ -1140,13 +1140,13 @@ namespace DaltaLor
             certPwdLayout.Items.Add(certPasswordRowLayout);
 
             var certPwdButtonsLayout = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 5 };
-            var certPwdSubmitOkButton = new Button((sender1, args) =>
+            var certPwdSubmitOkButton = new Button((sender, args) =>
             {
                 result = DialogResult.Ok;
                 certPwdDialog.Close();
             })
             { Text = "OK" };
-            var certPwdSubmitCancelButton = new Button((sender1, args) =>
+            var certPwdSubmitCancelButton = new Button((sender, args) =>
             {
                 // We clear the entered password, so a new prompt can ask again.
                 certPasswordBox.Text = string.Empty;
