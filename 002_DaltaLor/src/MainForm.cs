@@ -358,12 +358,12 @@ namespace DaltaLor
             }
         }
 
-        private void DisplayClientCertificateButton(bool display = true, bool doNothing = false)
+        private void DisplayClientCertificateButton(bool display = true, bool keepSelectionFlag = false)
         {
-            // With doNothing set, the current flag is kept. Otherwise, showing or hiding the
+            // With keepSelectionFlag set, the current flag is kept. Otherwise, showing or hiding the
             // certificate controls marks the selection as active. Install_Click only reads the
             // combo box while this flag is true.
-            this.clientCertPathSelectionActive = !doNothing || this.clientCertPathSelectionActive;
+            this.clientCertPathSelectionActive = !keepSelectionFlag || this.clientCertPathSelectionActive;
             this.clientCertStackLayout.Visible = display;
             this.clientCertOkImageView.Visible = false;
 
