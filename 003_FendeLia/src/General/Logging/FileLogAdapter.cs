@@ -25,12 +25,12 @@ namespace FendeLia.General.Logging
             this.minLogLevel = minLogLevel;
             try
             {
-                string name = Assembly.GetEntryAssembly()?.GetName()?.Version?.ToString();
+                string version = Assembly.GetEntryAssembly()?.GetName()?.Version?.ToString();
                 string fullname = Assembly.GetEntryAssembly()?.FullName;
                 string location = Assembly.GetEntryAssembly()?.Location;
                 // The first line records the entry assembly name, version and location; a failure
                 // here goes to the console and does not stop the adapter.
-                Write($"Started logging for {fullname} {name} at {location}", "", LogLevel.Info);
+                Write($"Started logging for {fullname} {version} at {location}", "", LogLevel.Info);
             }
             catch (Exception e)
             {
