@@ -73,11 +73,11 @@ namespace FendeLia.General.IPC
                 {
                     // Takes the type parameter of the first matching generic overload so GetMethod
                     // can find the (Stream, T, PrefixStyle) signature.
-                    var prefixstyle = ((MethodInfo)typeof(Serializer)
+                    var typeParameter = ((MethodInfo)typeof(Serializer)
                         .GetMember("SerializeWithLengthPrefix*", BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.Public)[0]).GetGenericArguments()[0];
 
                     var method = typeof(Serializer)
-                        .GetMethod("SerializeWithLengthPrefix", new[] { typeof(Stream), prefixstyle, typeof(PrefixStyle) })
+                        .GetMethod("SerializeWithLengthPrefix", new[] { typeof(Stream), typeParameter, typeof(PrefixStyle) })
                         ?.MakeGenericMethod(new[] { data.GetType() });
 
                     if (method == null)
