@@ -173,7 +173,7 @@ namespace FendeLia.General.IPC
                     Logger.V($"Deserializing command ({typeof(ICommandMessage<TC>)})", nameof(FileReadCommunication<TC, TM>));
                     // Base128 prefix style must match the one FileWriteCommunication uses when
                     // writing.
-                    var commandMsg = (ICommandMessage<TC>)Serializer.DeserializeWithLengthPrefix<TM>(fs, PrefixStyle.Base128);
+                    var commandMsg = Serializer.DeserializeWithLengthPrefix<TM>(fs, PrefixStyle.Base128);
 
                     if (commandMsg == null)
                     {

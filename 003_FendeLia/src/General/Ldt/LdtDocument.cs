@@ -185,7 +185,7 @@ namespace FendeLia.General.Ldt
             // The file total uses the line lengths before the 9202 content is set; with its fixed
             // 8 digits the length does not change afterwards.
             int fileChecksum = lines.Sum(line => line.Length);
-            ((List<LdtLine>)((List<LdtLine>)segments.Last().lines).FindAll(line => line.Identifier == "9202")).ForEach(line =>
+            ((List<LdtLine>)segments.Last().lines).FindAll(line => line.Identifier == "9202").ForEach(line =>
                 { line.Content = $"{fileChecksum:00000000}"; });
             lines.Clear();
             foreach (LdtSegment segment in segments)
@@ -228,7 +228,7 @@ namespace FendeLia.General.Ldt
             // and 14 bytes give "00049"; five digits are kept, so the checksum line length stays
             // fixed.
             int segmentChecksum = lines.Sum(line => line.Length);
-            ((List<LdtLine>)((List<LdtLine>)lines).FindAll(line => line.Identifier == "8100")).ForEach(line =>
+            ((List<LdtLine>)lines).FindAll(line => line.Identifier == "8100").ForEach(line =>
                 { line.Content = $"{segmentChecksum:00000}"; });
         }
 
