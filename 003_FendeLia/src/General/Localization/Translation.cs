@@ -179,8 +179,7 @@ namespace FendeLia.General.Localization
                 // becomes null.
                 string resname = assemblyContainingResource.GetManifestResourceNames()
                             .First(n => n == filename || n.EndsWith("." + filename));
-                Stream resourceStream = assemblyContainingResource.GetManifestResourceStream(resname);
-                return resourceStream;
+                return assemblyContainingResource.GetManifestResourceStream(resname);
             }
             catch (InvalidOperationException)
             {
