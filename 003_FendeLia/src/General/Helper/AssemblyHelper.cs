@@ -13,10 +13,10 @@ namespace FendeLia.General.Helper
         /// </summary>
         public static Assembly GetCallingLcAssembly()
         {
-            var a = GetCallingLcAssemblies();
-            if(a.Length > 0)
+            var assemblies = GetCallingLcAssemblies();
+            if(assemblies.Length > 0)
             {
-                return a[0];
+                return assemblies[0];
             }
 
             return null;
@@ -35,10 +35,10 @@ namespace FendeLia.General.Helper
             // excluded below.
             foreach (var sf in stackFrames.Where(sf => nsSearchList.Any(ns => sf.GetMethod()?.DeclaringType?.Namespace?.StartsWith(ns) == true)))
             {
-                var a = sf.GetMethod().DeclaringType.Assembly;
-                if (a != myAssembly && !list.Contains(a))
+                var assembly = sf.GetMethod().DeclaringType.Assembly;
+                if (assembly != myAssembly && !list.Contains(assembly))
                 {
-                    list.Add(a);
+                    list.Add(assembly);
                 }
             }
 
