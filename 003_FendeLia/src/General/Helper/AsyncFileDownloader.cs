@@ -13,12 +13,12 @@ namespace FendeLia.General.Helper
 
         private readonly DownloadProgress appDelegate;
 
-        public AsyncFileDownloader(DownloadProgress delegat)
+        public AsyncFileDownloader(DownloadProgress downloadProgress)
         {
             // Sets the process-wide protocol setting, which affects every connection in the
             // process.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
-            appDelegate = delegat;
+            appDelegate = downloadProgress;
         }
         
 		public void Dispose()
