@@ -43,7 +43,7 @@ namespace FendeLia.MacOS.Helpers
 				if (exitcode != 0)
 				{
 					Logger.D(error.Trim() ?? "");
-					throw new Exception($"Creating symbolic link did not work (exitcode was {exitcode} but must be 0)"); ;
+					throw new Exception($"Creating symbolic link did not work (exitcode was {exitcode} but must be 0)");
 				}
 
 				Logger.I($"Created app link from {path} to {appLinkPath}. {result.Trim()}");
