@@ -132,7 +132,7 @@ namespace DaltaLor.Desktop
         app = new Eto.Forms.Application(Eto.Platform.Detect);
         configForm = new MainForm(logic, startAction, Startoptions);
         ((MainForm)configForm).SetVersionString(GetVersionConstant());
-        ((MainForm) configForm).SetInstallerApiVersion(4);
+        ((MainForm) configForm).SetInstallerApiVersion(InstallerWorkflow.INSTALLER_VERSION_NUMBER);
         app.Run(configForm);
       }
       catch (Exception ex)

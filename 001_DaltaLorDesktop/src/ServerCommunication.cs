@@ -118,7 +118,7 @@ namespace DaltaLor.Desktop
         keyValuePairs.Add(new KeyValuePair<string, string>("key", lcId.Value.hash));
       }
       keyValuePairs.Add(new KeyValuePair<string, string>("os", InstallerWorkflow.GetOsString()));
-      keyValuePairs.Add(new KeyValuePair<string, string>("installerVersion", 4.ToString()));
+      keyValuePairs.Add(new KeyValuePair<string, string>("installerVersion", InstallerWorkflow.INSTALLER_VERSION_NUMBER.ToString()));
       keyValuePairs.Add(new KeyValuePair<string, string>("installation", Paths.Instance.IsInstalledAtCustomPath ? "global" : "user"));
       try
       {
