@@ -862,8 +862,7 @@ namespace DaltaLor.Desktop
                 return true;
             }
 
-            bool success = !(await PathUtils.KillAllLcProcesses());
-            return success;
+            return !(await PathUtils.KillAllLcProcesses());
         }
 
         private static string GetInstallFolder()
@@ -1141,8 +1140,7 @@ namespace DaltaLor.Desktop
 
                 if (await Task.WhenAny(registerTask, Task.Delay(REGISTER_TIMEOUT_MS)) == registerTask)
                 {
-                    bool registerSuccess = await registerTask;
-                    return registerSuccess;
+                    return await registerTask;
                 }
                 else
                 {

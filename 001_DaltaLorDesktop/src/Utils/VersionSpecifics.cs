@@ -6,8 +6,7 @@ namespace DaltaLor.Desktop.Utils {
                 return false;
             }
             
-            bool ret = Version.TryParse(version, out var parsed) && parsed >= new Version(6, 12, 40);
-            return ret;
+            return Version.TryParse(version, out var parsed) && parsed >= new Version(6, 12, 40);
         }
     }
 }
