@@ -170,9 +170,9 @@ namespace DaltaLor.Desktop
                 return InstallerExitcode.RemovingFilesFailed;
             }
 
-            bool res = await DisableAutostart(Paths.Instance.IsInstalledAtCustomPath);
+            bool autostartDisabled = await DisableAutostart(Paths.Instance.IsInstalledAtCustomPath);
 
-            if (res)
+            if (autostartDisabled)
             {
                 Logger.I("Success disabling autostart");
             }
@@ -268,9 +268,9 @@ namespace DaltaLor.Desktop
             try
             {
                 lcConf = C2LEnc.Read();
-                TalroliaVersionRequestResult convRes = await GetTalroliaVersion(lcConf.Url!, apidLrns: (lcConf.Apid, lcConf.Salt));
-                refreshedVersionParameters = convRes.Param;
-                Logger.D("Refreshed version parameters result: " + (convRes.Param != null ? "ok" : convRes.Error.ToString()));
+                TalroliaVersionRequestResult refreshResult = await GetTalroliaVersion(lcConf.Url!, lcId: (lcConf.Apid, lcConf.Salt));
+                refreshedVersionParameters = refreshResult.Param;
+                Logger.D("Refreshed version parameters result: " + (refreshResult.Param != null ? "ok" : refreshResult.Error.ToString()));
             }
             catch (Exception e)
             {
@@ -534,9 +534,9 @@ namespace DaltaLor.Desktop
             {
                 ignoreOverwriteSetTaskCompletionSource = new TaskCompletionSource<bool>();
                 // will eventually continue installation only if user says yes to overwrite/install anyway
-                callbacks.IgnoreOverwriteAction(currentInstallationCheck, (bool i) =>
+                callbacks.IgnoreOverwriteAction(currentInstallationCheck, (bool overwrite) =>
                 {
-                    ignoreOverwriteSetTaskCompletionSource.SetResult(i);
+                    ignoreOverwriteSetTaskCompletionSource.SetResult(overwrite);
                 }
                 );
             }
@@ -557,9 +557,9 @@ namespace DaltaLor.Desktop
             if (version.IsMulticlientEnabled)
             {
                 registerOptionsSetTaskCompletionSource = new TaskCompletionSource<RegisterOptions>();
-                registerOptionsAction((RegisterOptions i) =>
+                registerOptionsAction((RegisterOptions options) =>
                 {
-                    registerOptionsSetTaskCompletionSource.SetResult(i);
+                    registerOptionsSetTaskCompletionSource.SetResult(options);
                 }
                 );
             }
@@ -569,9 +569,9 @@ namespace DaltaLor.Desktop
             if (version.DisabledApids != null && version.DisabledApids.Count > 0)
             {
                 apidSetTaskCompletionSource = new TaskCompletionSource<int?>();
-                apidAction(new Tuple<Action<int?>, ICollection<int>>((int? i) =>
+                apidAction(new Tuple<Action<int?>, ICollection<int>>((int? apid) =>
                 {
-                    apidSetTaskCompletionSource.SetResult(i);
+                    apidSetTaskCompletionSource.SetResult(apid);
                 }, version.DisabledApids)
                 );
             }
@@ -949,11 +949,11 @@ namespace DaltaLor.Desktop
             return null;
         }
 
-        private static async Task<TalroliaVersionRequestResult> GetTalroliaVersion(string customerserver, string? kennung = null, string? password = null, (int, string)? apidLrns = null)
+        private static async Task<TalroliaVersionRequestResult> GetTalroliaVersion(string customerserver, string? kennung = null, string? password = null, (int, string)? lcId = null)
         {
             try
             {
-                return await ServerCommunication.GetUserdata(customerserver, kennung, password, apidLrns);
+                return await ServerCommunication.GetUserdata(customerserver, kennung, password, lcId);
             }
             catch (Exception e)
             {
@@ -1047,11 +1047,11 @@ namespace DaltaLor.Desktop
         private static string BuildDownloadUrl(string version, string? offlineUrl)
         {
             string target = offlineUrl ?? "https://ums.mainserver.example";
-            bool success = target.StartsWith("http");
+            bool isFullUrl = target.StartsWith("http");
 
             // add https:// prefix if requested url argument does not contain full URL / Uri, assume https:// protocol
 
-            if (!success)
+            if (!isFullUrl)
             {
                 Logger.D("no valid url, adding https:// as url prefix ");
                 target = "https://" + target;
@@ -1194,8 +1194,8 @@ namespace DaltaLor.Desktop
             {
                 if (Enum.IsDefined(typeof(Exitcodes.C2l), exitCode))
                 {
-                    Exitcodes.C2l enu = (Exitcodes.C2l)exitCode;
-                    Logger.I($"Con2lab exitcode {exitCode}: {enu}");
+                    Exitcodes.C2l c2lExitcode = (Exitcodes.C2l)exitCode;
+                    Logger.I($"Con2lab exitcode {exitCode}: {c2lExitcode}");
                 }
                 else if (exitCode < 0 && OsHelper.OnWindows())
                 {
