@@ -50,7 +50,7 @@ namespace DaltaLor.Desktop
     /// </summary>
     private static void Init()
     {
-      var clientHwhandler = new HttpClientHandler();
+      var clientHandler = new HttpClientHandler();
       try
       {
         var clientCert = ServerCommunicationParams.UserSuppliedClientCertificateSerial != null
@@ -58,13 +58,13 @@ namespace DaltaLor.Desktop
         : ClientCertificateHelper.AutoGetCertificate();
         if (clientCert != null)
         {
-          clientHwhandler.ClientCertificates.Add(clientCert);
-          clientHwhandler.ClientCertificateOptions = ClientCertificateOption.Manual;
+          clientHandler.ClientCertificates.Add(clientCert);
+          clientHandler.ClientCertificateOptions = ClientCertificateOption.Manual;
           Logger.D($"Using ClientCertificateOption.Manual with cert {clientCert.SerialNumber} ({clientCert.SubjectName.Format(false)}), issued by {clientCert.GetNameInfo(X509NameType.DnsName, true)})");
         }
         else
         {
-          clientHwhandler.ClientCertificateOptions = ClientCertificateOption.Automatic;
+          clientHandler.ClientCertificateOptions = ClientCertificateOption.Automatic;
           Logger.D("Using ClientCertificateOption.Automatic");
         }
       }
@@ -73,11 +73,11 @@ namespace DaltaLor.Desktop
         Logger.D($"Cannot use client certificates at server communication, {e})");
         // On a certificate error a fresh handler replaces the half-configured one, so the client
         // starts without certificates.
-        clientHwhandler = new HttpClientHandler();
+        clientHandler = new HttpClientHandler();
       }
       try
       {
-        clientHwhandler.DefaultProxyCredentials = CredentialCache.DefaultNetworkCredentials;
+        clientHandler.DefaultProxyCredentials = CredentialCache.DefaultNetworkCredentials;
       }
       catch (Exception e)
       {
@@ -85,8 +85,8 @@ namespace DaltaLor.Desktop
       }
       // The proxy from the configuration is set after the credentials and replaces any earlier
       // proxy on the handler.
-      clientHwhandler.Proxy = global::ZenmeRa.Core.Settings.GetWebProxyFromConfig();
-      HttpClient = new HttpClient(clientHwhandler);
+      clientHandler.Proxy = global::ZenmeRa.Core.Settings.GetWebProxyFromConfig();
+      HttpClient = new HttpClient(clientHandler);
     }
 
     private static HttpClient HttpClient;
