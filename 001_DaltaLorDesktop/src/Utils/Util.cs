@@ -21,16 +21,16 @@ namespace DaltaLor.Desktop.Utils {
             }
 
             foreach (var file in source.GetFiles()) {
-                var target1 = Path.Combine(target.FullName, file.Name);      
+                var targetFile = Path.Combine(target.FullName, file.Name);      
 
-                if (File.Exists(target1)) {
-                    File.Delete(target1);
+                if (File.Exists(targetFile)) {
+                    File.Delete(targetFile);
                 }
 
                 if (moveOrCopy) {
-                    file.MoveTo(target1);
+                    file.MoveTo(targetFile);
                 } else {
-                    file.CopyTo(target1);
+                    file.CopyTo(targetFile);
                 }
             }
         }
@@ -103,21 +103,21 @@ namespace DaltaLor.Desktop.Utils {
         public static async Task SetRights(string file, string unixPattern = "750", bool recursive = false) {
             if (OsHelper.OnMacOs()) {
                 await Task.Run(() => {
-                    var r = recursive ? "-R " : "";
-                    var p = Process.Start(new ProcessStartInfo("chmod", $"{r}{unixPattern} \"{file}\"") { UseShellExecute = true });
+                    var recursiveStr = recursive ? "-R " : "";
+                    var p = Process.Start(new ProcessStartInfo("chmod", $"{recursiveStr}{unixPattern} \"{file}\"") { UseShellExecute = true });
                     if (p?.Id == null) {
-                        throw new Exception($"set rights (chmod {r}{unixPattern}) did not work for {file} (process could not start)");
+                        throw new Exception($"set rights (chmod {recursiveStr}{unixPattern}) did not work for {file} (process could not start)");
                     }
 
                     if (!p.WaitForExit(5000)) {
-                        throw new Exception($"set rights (chmod {r}{unixPattern}) did not work for {file} (timeout after {5000}ms)");
+                        throw new Exception($"set rights (chmod {recursiveStr}{unixPattern}) did not work for {file} (timeout after {5000}ms)");
                     }
 
                     if (p.ExitCode != 0) {
-                        throw new Exception($"set rights (chmod {r}{unixPattern}) did not work for {file} (exitcode was {p.ExitCode} but must be 0)");
+                        throw new Exception($"set rights (chmod {recursiveStr}{unixPattern}) did not work for {file} (exitcode was {p.ExitCode} but must be 0)");
                     }
 
-                    Logger.I($"Set rights {r}{unixPattern} for {file}");
+                    Logger.I($"Set rights {recursiveStr}{unixPattern} for {file}");
                 });
             }
         }
