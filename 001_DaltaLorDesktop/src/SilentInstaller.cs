@@ -46,8 +46,8 @@ namespace DaltaLor.Desktop
           // An existing installation is overwritten instead of prompting the user.
           ignoreOverwriteParam(true);
         },
-        DownloadProgressAction = (a)
-          => Logger.D($"Downloadstatus {a*100}%")
+        DownloadProgressAction = (progress)
+          => Logger.D($"Downloadstatus {progress*100}%")
       }, startOptions.Username, startOptions.Password, Translation.GetLanguage(), customMainFolder: startOptions.CustomMainFolder)).Result;
       Logger.I($"Exit. Result: {result}", "SilentInstallation");
       if (result != InstallerExitcode.InstallSuccess)
