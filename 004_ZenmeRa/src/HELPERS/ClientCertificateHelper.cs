@@ -104,15 +104,15 @@ public static class ClientCertificateHelper
                 $"Serial {cfgSerial} does not correspond to a certificate, looking for a " +
                 $"client certificate serial in {custClCertCfg} ");
 
-            var iss = File.ReadAllLines(custClCertCfg);
+            var lines = File.ReadAllLines(custClCertCfg);
             // Each line is tried first as a serial, then as an issuer name; the first match wins.
-            foreach (var issI in iss)
+            foreach (var line in lines)
             {
-                var issS = issI.Trim();
-                if (GetCertificateBySerial(issS) != null)
-                    return issS;
-                if (GetCertificateByIssuerName(issS) != null)
-                    return GetCertificateByIssuerName(issS).SerialNumber;
+                var entry = line.Trim();
+                if (GetCertificateBySerial(entry) != null)
+                    return entry;
+                if (GetCertificateByIssuerName(entry) != null)
+                    return GetCertificateByIssuerName(entry).SerialNumber;
             }
         }
         catch (Exception e)
