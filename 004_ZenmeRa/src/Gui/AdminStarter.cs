@@ -24,17 +24,17 @@ public class AdminStarter
         {
             // Quotes are escaped for three levels: the osascript argument, the AppleScript string,
             // and the shell command.
-            string para = "do shell script \\\"(sudo \\\\\\\"" + exePath + "\\\\\\\" " + param + ") &> /dev/null &\\\" with administrator privileges with prompt \\\"Talrolia benötigt Admin-Rechte, um fortzufahren.\\\"";
+            string script = "do shell script \\\"(sudo \\\\\\\"" + exePath + "\\\\\\\" " + param + ") &> /dev/null &\\\" with administrator privileges with prompt \\\"Talrolia benötigt Admin-Rechte, um fortzufahren.\\\"";
             // The confirmation dialog wraps the elevation, so cancelling it starts nothing.
             if (message != null)
-                para = "display dialog \\\"" + message + "\\\" with title \\\"Talrolia\\\" default button \\\"OK\\\"\nif button returned of result is \\\"OK\\\" then\n" + para + "\nend if";
+                script = "display dialog \\\"" + message + "\\\" with title \\\"Talrolia\\\" default button \\\"OK\\\"\nif button returned of result is \\\"OK\\\" then\n" + script + "\nend if";
             ProcessStartInfo processStartInfo = new ProcessStartInfo("osascript")
             {
-                Arguments = "-e \"" + para + "\"",
+                Arguments = "-e \"" + script + "\"",
                 UseShellExecute = false
             };
             Logger.I("Attempting to restart in elevated mode now..");
-            Logger.V("Restart command: osascript -e \"" + para + "\"");
+            Logger.V("Restart command: osascript -e \"" + script + "\"");
             try
             {
                 // Success only means osascript launched; a denied password prompt still returns
