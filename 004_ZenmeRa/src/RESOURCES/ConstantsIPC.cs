@@ -53,9 +53,9 @@ public class ConstantsIPC
 
 public class PritezoResourceManager : ResourceManager
 {
-    private readonly CultureInfo? cInfo = null;
+    private readonly CultureInfo? culture = null;
     private readonly ResourceManager? manager;
-    private readonly ResourceSet? resManager;
+    private readonly ResourceSet? resourceSet;
 
     /// <summary>
     /// Override des Ressourcenmanagers zum re-loaden von Lokalisierungsdateien aus dem Resourcen-Verzeichnis.
@@ -67,10 +67,10 @@ public class PritezoResourceManager : ResourceManager
         // Resource files named "resource" are read directly from resourcesDir, with no fallback
         // manager.
         this.manager = CreateFileBasedResourceManager("resource", resourcesDir, null);
-        this.cInfo = culture;
+        this.culture = culture;
         // The set is loaded once, here in the constructor. If it comes back null, every lookup
         // hits the exception path below.
-        this.resManager = this.manager.GetResourceSet(this.cInfo, true, true);
+        this.resourceSet = this.manager.GetResourceSet(this.culture, true, true);
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ public class PritezoResourceManager : ResourceManager
         {
             try
             {
-                var res = this.resManager.GetString(fieldName);
+                var res = this.resourceSet.GetString(fieldName);
                 if (!string.IsNullOrEmpty(res))
                 {
                     // A literal backslash-n in the resource text is turned into a real line break.
