@@ -312,8 +312,8 @@ namespace ZenmeRa.Utils
             if (OsHelper.OnWindows())
             {
                 // This is the per-user roaming application data folder.
-                var programDataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                return Path.Combine(programDataDir);
+                var appDataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                return Path.Combine(appDataDir);
             }
 
             if (OsHelper.OnMacOs())
