@@ -25,8 +25,8 @@ public static class VersionFile
     {
         try
         {
-            using MemoryStream m = new MemoryStream(File.ReadAllBytes(Paths.Instance.VersionFile()).Select((b, i) => (byte)(b ^ xorKey[i % xorKey.Length])).ToArray()); //Bad code to avoid casual editing.
-            return Serializer.Deserialize<Version>(m);
+            using MemoryStream stream = new MemoryStream(File.ReadAllBytes(Paths.Instance.VersionFile()).Select((b, i) => (byte)(b ^ xorKey[i % xorKey.Length])).ToArray()); //Bad code to avoid casual editing.
+            return Serializer.Deserialize<Version>(stream);
         }
         catch (Exception ex)
         {
@@ -45,8 +45,8 @@ public static class VersionFile
 
     public static byte[] Generate(Version version)
     {
-        using MemoryStream m = new MemoryStream();
-        Serializer.Serialize(m, version);
-        return m.ToArray().Select((b, i) => (byte)(b ^ xorKey[i % xorKey.Length])).ToArray(); //Bad code to avoid casual editing.
+        using MemoryStream stream = new MemoryStream();
+        Serializer.Serialize(stream, version);
+        return stream.ToArray().Select((b, i) => (byte)(b ^ xorKey[i % xorKey.Length])).ToArray(); //Bad code to avoid casual editing.
     }
 }
