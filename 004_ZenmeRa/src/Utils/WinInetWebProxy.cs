@@ -117,14 +117,14 @@ namespace ZenmeRa.Utils
 
             foreach (var proxy in proxies)
             {
-                var trmdProxy = proxy.Trim();
+                var trimmedProxy = proxy.Trim();
 
                 // An entry with "=" applies only to the named scheme; one without it applies to
                 // every scheme.
-                if (trmdProxy.Contains("="))
+                if (trimmedProxy.Contains("="))
                 {
                     // konkrete Proxy für bestimmtes Protokoll
-                    var parts = trmdProxy.Split(new[] { '=' }, 2);
+                    var parts = trimmedProxy.Split(new[] { '=' }, 2);
                     // Only the first "=" splits, so a value that contains "=" is kept whole.
                     if (parts.Length == 2 && parts[0].Trim().Equals(scheme, StringComparison.OrdinalIgnoreCase))
                     {
@@ -134,7 +134,7 @@ namespace ZenmeRa.Utils
                 else
                 {
                     // allgemeiner Proxy
-                    return $"http://{trmdProxy}";
+                    return $"http://{trimmedProxy}";
                 }
             }
 
